@@ -120,6 +120,25 @@ namespace GroupHUD
         private string PanelBackingKey() => string.Join("|", panelLayout.Value, GlobalLevel, lastPlanKey, panelLinked.Value, hiddenCards.Value, collapsedCards.Value, foodCards.Value, effectCards.Value, cardPositions.Value, F(panelX.Value), F(panelY.Value), F(panelScale.Value), F(cardWidth.Value), F(panelHeight.Value), panelMemberCount, Screen.width + "x" + Screen.height);
         private string MenuBackingKey() => string.Join("|", menuLayout.Value, menuCollapsed.Value, F(menuScale.Value), F(menuWidthVertical.Value), F(menuHeightVertical.Value), F(menuWidthHorizontal.Value), F(menuHeightHorizontal.Value), pendingInvite != null, group != null ? group.Members.Count : 0, OnlinePlayers().Count, HiddenEffectSet().Count, Screen.width + "x" + Screen.height);
 
+        // The HiddenEffects entries as a lookup set (any case), rebuilt only when the setting
+        // changes. An entry "Rested [$se_rested]" also adds "Rested" and "$se_rested" on their own.
+        private HashSet<string> HiddenEffectSet()
+        {
+            string raw = hiddenEffects == null ? "" : hiddenEffects.Value ?? "";
+            if (hiddenEffectSet != null && raw == hiddenEffectSource) return hiddenEffectSet;
+            hiddenEffectSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string entry in HiddenEffectEntries())
+            {
+                hiddenEffectSet.Add(entry);
+                int open = entry.LastIndexOf('[');
+                if (open < 0 || !entry.EndsWith("]")) continue;
+                foreach (string part in new[] { entry.Substring(0, open).Trim(), entry.Substring(open + 1, entry.Length - open - 2).Trim() })
+                    if (part.Length > 0) hiddenEffectSet.Add(part);
+            }
+            hiddenEffectSource = raw;
+            return hiddenEffectSet;
+        }
+
         private void UpdateBackingCache()   // refreshes the menu height cache and the panel backing cache
         {
             if (!InventoryGui.IsVisible()) { lastHeightKey = null; return; }

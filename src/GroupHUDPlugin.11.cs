@@ -648,5 +648,174 @@ namespace GroupHUD
         return lookName + "\n" + string.Format(T("Wartet {0}s", "Waiting {0}s"), Mathf.CeilToInt(wait));
       return lookName + "\n" + tag + " " + T("Einladen", "Invite");
     }
+
+    private static bool InSight(Camera cam, Player me, Player target)
+    {
+      Vector3 from = cam.transform.position;
+      Vector3 to = target.transform.position + Vector3.up * 1.2f;
+      Vector3 seg = to - from;
+      float len = seg.magnitude;
+      if (len < 0.01f) return true;
+      foreach (RaycastHit h in Physics.RaycastAll(from, seg / len, len, ~0, QueryTriggerInteraction.Ignore))
+      {
+        Player p = h.collider != null ? h.collider.GetComponentInParent<Player>() : null;
+        // Any hit that is neither oneself nor the target blocks the line of sight.
+        if (p != me && p != target) return false;
+      }
+      return true;
+    }
+
+    private void DrawLookInviteHint()
+    {
+      if (lookTarget == null || Event.current.type != EventType.Repaint) return;
+      // The hint is skipped for two frames after a vanilla tooltip so the two do not flicker
+      // against each other.
+      if (lookHintVanillaFrame >= Time.frameCount - 2) return; // vanilla tooltip this frame outranks the hint
+      EnsureStyles();
+      if (lookHintStyle == null)
+      {
+        lookHintStyle = new GUIStyle(nameStyle) { fontSize = UiTexSize, alignment = TextAnchor.UpperLeft, richText = true, wordWrap = false };
+        lookHintStyle.normal.textColor = Color.white;
+        lookHintShadow = new GUIStyle(lookHintStyle);
+        lookHintShadow.normal.textColor = new Color(0f, 0f, 0f, 0.9f);
+      }
+      string text = LookInviteHoverText();
+      if (string.IsNullOrEmpty(text)) return;
+      // The IMGUI label cannot show sprite tags, so they are replaced with a bracketed key
+      // name, and the shadow copy is drawn with all markup removed.
+      text = Regex.Replace(text, "<sprite[^>]*>", "[" + LookInviteKeyText() + "]");
+      string plain = Regex.Replace(text, "<.*?>", "");
+      Matrix4x4 old = GUI.matrix;
+      // The hint scales with screen height relative to 1080, but never below half size.
+      float u = Mathf.Max(0.5f, Screen.height / 1080f);
+      GUI.matrix = Matrix4x4.Scale(new Vector3(u, u, 1f));
+      Rect r = new Rect(Screen.width / u / 2f + CrownSize, Screen.height / u / 2f - LookInviteRange, 400f, 44f);
+      GUI.Label(new Rect(r.x + 1f, r.y + 1f, r.width, r.height), plain, lookHintShadow);
+      GUI.Label(r, text, lookHintStyle);
+      GUI.matrix = old;
+    }
+
+    // Blocks vanilla tooltips while a window is being dragged or resized.
+    private static bool TooltipsAllowed()
+    {
+      if (instance != null && (instance.dragRawKey != null || instance.manualMoving || instance.panelResize.Active || instance.menuResize.Active))
+        return false;
+      // Outside a drag, vanilla tooltips are allowed only while the inventory is open.
+      return InventoryGui.IsVisible();
+    }
+
+    // ----- tooltips -----
+
+    // The card tooltip that HoverCheck picked this frame; called under the panel's scale.
+    private void DrawTooltipWindow(float scale)
+    {
+      if (hoverTitle == null || !TooltipsAllowed()) return;
+      DrawTooltip(TooltipWindowId, hoverRect, hoverTitle, hoverBody, scale);
+    }
+
+    // A tooltip window beside its anchor (screen pixels): right of it when it fits, else left,
+    // kept on screen; TooltipScale on top of the given scale.
+    private void DrawTooltip(int id, Rect anchor, string title, string body, float scale)
+    {
+      if (tooltipStyle == null)
+      {
+        EnsureStyles();
+        tooltipStyle = new GUIStyle(textStyle) { fontSize = 12, wordWrap = true, richText = true, alignment = TextAnchor.UpperLeft };
+        tooltipTitleStyle = new GUIStyle(tooltipStyle) { fontSize = 14, fontStyle = FontStyle.Bold };
+        tooltipTitleStyle.normal.textColor = HeaderGold;
+        tooltipBodyStyle = new GUIStyle(tooltipStyle);
+        tooltipBodyStyle.normal.textColor = new Color(0.9f, 0.88f, 0.82f);
+      }
+      float s = scale * Mathf.Clamp(tooltipScale.Value, 0.8f, 2f);
+      float w = TooltipWidth, inner = TooltipWidth - 16f;
+      float th = Mathf.Ceil(tooltipTitleStyle.CalcHeight(new GUIContent(title), inner));
+      float bh = string.IsNullOrEmpty(body) ? 0f : Mathf.Ceil(tooltipBodyStyle.CalcHeight(new GUIContent(body), inner)) + 4f;
+      float h = th + bh + 12f;
+      Rect a = new Rect(anchor.x / s, anchor.y / s, anchor.width / s, anchor.height / s);
+      float x = a.xMax + 8f + w <= Screen.width / s ? a.xMax + 8f : a.x - 8f - w;
+      x = Mathf.Clamp(x, 0f, Mathf.Max(0f, Screen.width / s - w));
+      float y = Mathf.Clamp(a.y, 0f, Mathf.Max(0f, Screen.height / s - h));
+      Matrix4x4 old = GUI.matrix;
+      GUI.matrix = Matrix4x4.Scale(new Vector3(s, s, 1f));
+      GUI.Window(id, new Rect(x, y, w, h), wid =>
+      {
+        DrawCard(new Rect(0f, 0f, w, h), 0.95f);
+        GUI.Label(new Rect(8f, 6f, inner, th), title, tooltipTitleStyle);
+        if (bh > 0f) GUI.Label(new Rect(8f, 10f + th, inner, bh - 4f), body, tooltipBodyStyle);
+      }, GUIContent.none, GUIStyle.none);
+      if (otherUiOnTop) GUI.BringWindowToBack(id); else GUI.BringWindowToFront(id);
+      GUI.matrix = old;
+    }
+
+    // Tooltips over the game HUD's own food, guardian power and status icons while the inventory is
+    // open: Always, or NoOwnCard for the parts your own card (OwnCardLevel) doesn't show.
+    private void DrawVanillaHudTooltip()
+    {
+      string mode = vanillaHudTooltips.Value;
+      Player p = Player.m_localPlayer;
+      Hud hud = Hud.instance;
+      if (mode == "Off" || p == null || hud == null || !TooltipsAllowed()) return;
+      int level = OwnCardLevel();
+      bool food = mode == "Always" || !((level == 0 || level == 1) && (showFood.Value || showGuardianPower.Value));
+      bool effects = mode == "Always" || !((level == 0 || level == 3) && showEffects.Value);
+      if (!hudFieldsLooked)
+      {
+        hudFoodIconsField = AccessTools.Field(typeof(Hud), "m_foodIcons");
+        hudGpRootField = AccessTools.Field(typeof(Hud), "m_gpRoot");
+        hudStatusRectsField = AccessTools.Field(typeof(Hud), "m_statusEffects");
+        hudStatusListField = AccessTools.Field(typeof(Hud), "m_statusEffectListRoot");
+        hudFieldsLooked = true;
+      }
+      string title = null;
+      Func<string> body = null;
+      Rect r = default;
+      try
+      {
+        if (food)
+        {
+          var icons = hudFoodIconsField != null ? hudFoodIconsField.GetValue(hud) as System.Collections.IList : null;
+          var foods = p.GetFoods();
+          for (int i = 0; icons != null && i < icons.Count && i < foods.Count; i++)
+            if (foods[i] != null && foods[i].m_item != null && GuiRectOf(AsComponent(icons[i]), out r) && r.Contains(screenMouse))
+            {
+              var f = new FoodInfo { Name = foods[i].m_item.m_shared.m_name, Time = foods[i].m_time };
+              title = L(f.Name);
+              body = () => FoodTooltip(f);
+              break;
+            }
+          p.GetGuardianPowerHUD(out StatusEffect gp, out float gpCooldown);
+          if (title == null && gp != null && hudGpRootField != null
+              && GuiRectOf(AsComponent(hudGpRootField.GetValue(hud)), out r) && r.Contains(screenMouse))
+          {
+            float cd = p.m_guardianPowerCooldown;
+            title = L(gp.m_name);
+            body = () => GuardianTooltip(gp, cd);
+          }
+        }
+        var rects = effects && title == null && hudStatusRectsField != null ? hudStatusRectsField.GetValue(hud) as System.Collections.IList : null;
+        var listRoot = hudStatusListField != null ? AsComponent(hudStatusListField.GetValue(hud)) : null;
+        if (rects != null && (listRoot == null || listRoot.gameObject.activeInHierarchy))
+        {
+          // The HUD lists the effects that have an icon, in the player's order.
+          int i = 0;
+          foreach (StatusEffect se in p.GetSEMan().GetStatusEffects())
+          {
+            if (se == null || se.m_icon == null) continue;
+            if (i >= rects.Count) break;
+            if (GuiRectOf(AsComponent(rects[i++]), out r) && r.Contains(screenMouse))
+            {
+              var ef = new EffectInfo { Name = se.m_name, Hash = se.NameHash(), Remaining = se.m_ttl > 0f ? se.GetRemaningTime() : 0f,
+                Ttl = se.m_ttl, IconName = se.m_icon.name, Debuff = IsDebuff(se) };
+              title = L(se.m_name);
+              body = () => EffectTooltip(ef, false);
+              break;
+            }
+          }
+        }
+      }
+      catch { return; }
+      if (title == null) return;
+      DrawTooltip(VanillaTooltipWindowId, r, title, body(), Mathf.Max(0.5f, Screen.height / 1080f));
+    }
   }
 }

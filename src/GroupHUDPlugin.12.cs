@@ -48,6 +48,46 @@ public partial class GroupHUDPlugin : BaseUnityPlugin {
         GUI.matrix = prev;
     }
 
+    // The game's map fields, looked up once; a missing one stays null.
+    private static void LookUpMap() {
+        if (mapReflectionDone) return;
+        mapReflectionDone = true;
+        mapModeField = AccessTools.Field(typeof(Minimap), "m_mode");
+        mapImageLargeField = AccessTools.Field(typeof(Minimap), "m_mapImageLarge");
+        largeRootField = AccessTools.Field(typeof(Minimap), "m_largeRoot");
+        setMapModeMethod = AccessTools.Method(typeof(Minimap), "SetMapMode");
+    }
+
+    // The large map is open when the map's mode is Large or, without that field, its large root is active.
+    private static bool LargeMapOpen() {
+        if (Minimap.instance == null) return false;
+        LookUpMap();
+        try {
+            if (mapModeField != null) return mapModeField.GetValue(Minimap.instance).ToString() == "Large";
+            Component root = largeRootField != null ? AsComponent(largeRootField.GetValue(Minimap.instance)) : null;
+            return root != null && root.gameObject.activeInHierarchy;
+        } catch { return false; }
+    }
+
+    // The large map image on screen (top-left origin); false when it can't be measured.
+    private static bool LargeMapScreenRect(out Rect rect) {
+        rect = default;
+        LookUpMap();
+        try {
+            return Minimap.instance != null && mapImageLargeField != null
+                && GuiRectOf(AsComponent(mapImageLargeField.GetValue(Minimap.instance)), out rect);
+        } catch { return false; }
+    }
+
+    // Back to the small map, as the game's own map key does.
+    private void CloseLargeMap() {
+        if (Minimap.instance == null || setMapModeMethod == null) return;
+        try {
+            Type mode = setMapModeMethod.GetParameters()[0].ParameterType;
+            setMapModeMethod.Invoke(Minimap.instance, new[] { Enum.Parse(mode, "Small") });
+        } catch (Exception e) { Logger.LogWarning("Closing the map failed: " + e.Message); }
+    }
+
     // ────────── alerts (deaths, low health, …) ──────────
 
     private void ShowAlert(string text, float seconds) {

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using BepInEx;
 using UnityEngine;
 
@@ -110,51 +112,22 @@ namespace GroupHUD
                     Rect lvlRecRect = new Rect(rightEdge - 16f, iconY, 16f, 14f);
                     string cardName = name;
                     int dl = StoredCardLevel(cardName);
+                    // One NextLevel step per click in the store that StoredCardLevel reads: the
+                    // card's own lists for separate cards while the panel shows everything, else
+                    // the panel view.
+                    System.Action cycle = delegate
+                    {
+                        RememberUiAfterContext();
+                        CycleCardView(cardName);
+                    };
                     if (GUI.Button(lvlRecRect, GUIContent.none, iconButtonStyle))
                     {
-                        uiActions.Enqueue(delegate
-                        {
-                            Dictionary<string, int> lv = LevelList();
-                            int cur;
-                            lv.TryGetValue(cardName, out cur);
-                            // Cycles the stored level one step per click, and 0 means no stored
-                            // entry, so the default applies. With default level 1 the cycle is 0 →
-                            // 1 → 2 → 0, and at 0 the entry is removed.
-                            int next = cur >= 4 ? Mathf.Clamp(defaultDetailLevel.Value + 1, 1, 4)
-                                : cur == ((int)defaultDetailLevel.Value + 1) ? 0 : cur + 1;
-                            if (next == 0)
-                            {
-                                lv.Remove(cardName);
-                            }
-                            else
-                            {
-                                lv[cardName] = next;
-                            }
-                            RememberUiAfterContext();
-                            SaveLevels(lv);
-                        });
+                        uiActions.Enqueue(cycle);
                     }
                     // dl was read before the click, so the glyph shows the new level only after
                     // the queued action has run.
                     DrawLevelGlyph(lvlRecRect, dl);
-                    bool lvlSel = NavRegister(lvlRecRect, delegate
-                    {
-                        Dictionary<string, int> lv = LevelList();
-                        int cur;
-                        lv.TryGetValue(cardName, out cur);
-                        int next = cur >= 4 ? Mathf.Clamp(defaultDetailLevel.Value + 1, 1, 4)
-                            : cur == ((int)defaultDetailLevel.Value + 1) ? 0 : cur + 1;
-                        if (next == 0)
-                        {
-                            lv.Remove(cardName);
-                        }
-                        else
-                        {
-                            lv[cardName] = next;
-                        }
-                        RememberUiAfterContext();
-                        SaveLevels(lv);
-                    });
+                    bool lvlSel = NavRegister(lvlRecRect, cycle);
                     if (HintOn(lvlRecRect, lvlSel))
                     {
                         SetHint(lvlRecRect, LevelHint(dl));
@@ -433,6 +406,404 @@ namespace GroupHUD
             }
 
             return y - top + 6f + pad + 1f;
+
+            // The sections below move y (and anyBar) by the same amount whether draw is set or
+            // not, and leave it alone when they have nothing to show.
+            void DrawBarSection()
+            {
+                float side = Mathf.Clamp(barSidePadding.Value, 0f, 20f);
+                if (showHealth.Value) Bar(v.Health, v.MaxHealth, lookHealth, low);
+                if (showStamina.Value) Bar(v.Stamina, v.MaxStamina, lookStamina, false);
+                if (showEitr.Value && v.MaxEitr > 0f) Bar(v.Eitr, v.MaxEitr, lookEitr, false);
+                if (showAdrenaline.Value && v.MaxAdrenaline > 0f) Bar(v.Adrenaline, v.MaxAdrenaline, lookAdrenaline, false);
+
+                void Bar(float cur, float max, BarLook look, bool pulse)
+                {
+                    // The bar sits in the middle of its step, so its 1 px frame starts at y.
+                    if (draw)
+                    {
+                        DrawBar(x + side, y + (BarStep - BarHeight) / 2f, w - 2f * side, cur, max, look,
+                            numbers ? BarText(cur, max) : null, pulse);
+                    }
+                    y += BarStep;
+                    anyBar = true;
+                }
+            }
+
+            // One row: each food with its icon and time left, then the guardian power with its
+            // cooldown. Without an icon the name is written beside the time.
+            void DrawFoodLine()
+            {
+                if (!hasFoodLine && !hasGuardian)
+                {
+                    return;
+                }
+                if (draw)
+                {
+                    int cells = (hasFoodLine ? v.Foods.Count : 0) + (hasGuardian ? 1 : 0);
+                    float cellW = w / Mathf.Max(4, cells);
+                    bool tips = showTooltips.Value && TooltipsAllowed();
+                    for (int i = 0; i < cells; i++)
+                    {
+                        Rect cell = new Rect(x + i * cellW, y, cellW, FoodRowHeight);
+                        bool power = i == cells - 1 && hasGuardian;
+                        FoodInfo food = power ? null : v.Foods[i];
+                        StatusEffect gp = power ? GuardianEffect(v.GuardianName) : null;
+                        Sprite icon = !showFoodIcons.Value ? null : power ? (gp != null ? gp.m_icon : null) : GetFoodIcon(food);
+                        float tx = cell.x;
+                        if (icon != null)
+                        {
+                            DrawSprite(new Rect(tx, y + (FoodRowHeight - FoodIconSize) / 2f, FoodIconSize, FoodIconSize), icon);
+                            tx += FoodIconSize + 3f;
+                        }
+                        string title = L(power ? v.GuardianName : food.Name);
+                        string time = power ? (v.GuardianCooldown > 0f ? FormatTime(v.GuardianCooldown) : "")
+                            : (showFoodTime.Value ? FormatFoodTime(food.Time) : "");
+                        if (icon == null)
+                        {
+                            // The time first, so a shortened name never cuts it off.
+                            DrawLine(new Rect(tx, y, cell.width - 3f, FoodRowHeight), time.Length > 0 ? time + " " + title : title);
+                        }
+                        else if (time.Length > 0)
+                        {
+                            GUI.Label(new Rect(tx, y, cell.xMax - tx, FoodRowHeight), time, FoodTimeStyle());
+                        }
+                        if (tips)
+                        {
+                            float cooldown = v.GuardianCooldown;
+                            HoverCheck(cell, title, () => power ? GuardianTooltip(gp, cooldown) : FoodTooltip(food));
+                        }
+                    }
+                }
+                y += FoodRowHeight;
+            }
+
+            // Effects with an icon in a grid (names above, times below), then those without one as
+            // text lines. Past MaxEffectRows the grid turns compact: no names, more per row.
+            void DrawEffectsLine()
+            {
+                if (!hasEffects)
+                {
+                    return;
+                }
+                List<EffectInfo> grid = new List<EffectInfo>();
+                List<EffectInfo> lines = new List<EffectInfo>();
+                foreach (EffectInfo ef in v.Effects)
+                {
+                    if (EffectHidden(ef))
+                    {
+                        continue;
+                    }
+                    if (GetEffectIcon(ef) != null)
+                    {
+                        grid.Add(ef);
+                    }
+                    else if (showEffectsWithoutIcon.Value)
+                    {
+                        lines.Add(ef);
+                    }
+                }
+                int perRow = Mathf.Clamp(effectsPerRow.Value, 1, 8);
+                bool compact = maxEffectRows.Value > 0 && grid.Count > perRow * maxEffectRows.Value;
+                if (compact)
+                {
+                    perRow = OverflowEffectsPerRow;
+                }
+                bool names = showEffectNames.Value && !compact;
+                int maxLines = Mathf.Clamp(effectNameLines.Value, 1, 3);
+                float cellW = w / perRow;
+                float timeH = showEffectTimes.Value ? EffectTimeHeight : 0f;
+                bool right = effectAlignment.Value == "Right";
+                for (int row = 0; row * perRow < grid.Count; row++)
+                {
+                    int count = Mathf.Min(perRow, grid.Count - row * perRow);
+                    // Each name at the biggest size that fits its lines; the row's name block is
+                    // as tall as its tallest name, so the icons of a row stay level.
+                    string[][] nameLines = new string[count][];
+                    int[] sizes = new int[count];
+                    float nameH = 0f;
+                    for (int c = 0; names && c < count; c++)
+                    {
+                        string text = L(grid[row * perRow + c].Name);
+                        sizes[c] = NameFontSize(text, cellW, maxLines);
+                        if (sizes[c] == 0)
+                        {
+                            sizes[c] = Mathf.Clamp(effectNameMinFontSize.Value, 6, EffectNameFontSize);
+                        }
+                        nameLines[c] = NameLines(text, cellW, sizes[c], maxLines);
+                        nameH = Mathf.Max(nameH, nameLines[c].Length * NameLineHeight(sizes[c]));
+                    }
+                    for (int c = 0; draw && c < count; c++)
+                    {
+                        EffectInfo ef = grid[row * perRow + c];
+                        float cx = right ? x + w - (c + 1) * cellW : x + c * cellW;
+                        if (names)
+                        {
+                            int before = effectNameStyle.fontSize;
+                            effectNameStyle.fontSize = sizes[c];
+                            float lh = NameLineHeight(sizes[c]);
+                            float ly = y + nameH - nameLines[c].Length * lh;
+                            foreach (string line in nameLines[c])
+                            {
+                                GUI.Label(new Rect(cx, ly, cellW, lh), line, effectNameStyle);
+                                ly += lh;
+                            }
+                            effectNameStyle.fontSize = before;
+                        }
+                        Rect iconRect = new Rect(cx + (cellW - EffectIconSize) / 2f, y + nameH, EffectIconSize, EffectIconSize);
+                        DrawSprite(iconRect, GetEffectIcon(ef));
+                        if (highlightDebuffs.Value && ef.Debuff)
+                        {
+                            DrawFrame(new Rect(iconRect.x - 1f, iconRect.y - 1f, iconRect.width + 2f, iconRect.height + 2f), Fd(LowHealthRed), 2f);
+                        }
+                        if (timeH > 0f && ef.Ttl > 0f)
+                        {
+                            GUI.Label(new Rect(cx, iconRect.yMax, cellW, timeH), FormatTime(ef.Remaining), effectTimeStyle);
+                        }
+                        EffectCell(new Rect(cx, y, cellW, nameH + EffectIconSize + timeH), ef);
+                    }
+                    y += nameH + EffectIconSize + timeH + ((row + 1) * perRow < grid.Count ? EffectRowGap : 0f);
+                }
+                if (grid.Count > 0)
+                {
+                    y += Mathf.Clamp(effectsBottomGap.Value, 0f, 20f);
+                }
+                foreach (EffectInfo ef in lines)
+                {
+                    if (draw)
+                    {
+                        Rect r = new Rect(x, y, w, 18f);
+                        if (highlightDebuffs.Value && ef.Debuff)
+                        {
+                            GUI.color = Fd(WarnRed);
+                        }
+                        DrawLine(r, L(ef.Name) + (ef.Ttl > 0f ? "  " + FormatTime(ef.Remaining) : ""));
+                        GUI.color = Fd(Color.white);
+                        EffectCell(r, ef);
+                    }
+                    y += 18f;
+                }
+            }
+        }
+
+        // Tooltip and right-click (hide in the panel) of one effect on a card, inventory open
+        private void EffectCell(Rect r, EffectInfo ef)
+        {
+            if (!TooltipsAllowed())
+            {
+                return;
+            }
+            if (showTooltips.Value)
+            {
+                HoverCheck(r, L(ef.Name), () => EffectTooltip(ef, true));
+            }
+            Event e = Event.current;
+            if (e.type == EventType.MouseDown && e.button == 1 && r.Contains(e.mousePosition))
+            {
+                uiActions.Enqueue(() => HideEffect(ef));
+                e.Use();
+            }
+        }
+
+        // True when the HiddenEffects setting names the effect, by its token or its shown name.
+        private bool EffectHidden(EffectInfo ef)
+        {
+            HashSet<string> hidden = HiddenEffectSet();
+            return hidden.Count > 0 && (hidden.Contains(ef.Name) || hidden.Contains(L(ef.Name)));
+        }
+
+        // Written as "Rested [$se_rested]": the menu shows the name, and the token keeps the effect
+        // hidden in every language.
+        private void HideEffect(EffectInfo ef)
+        {
+            if (EffectHidden(ef))
+            {
+                return;
+            }
+            string shown = L(ef.Name).Replace(";", "");
+            string entry = shown == ef.Name ? ef.Name : shown + " [" + ef.Name + "]";
+            List<string> entries = HiddenEffectEntries();
+            entries.Add(entry);
+            hiddenEffects.Value = string.Join("; ", entries.ToArray());
+            Config.Save();
+            Logger.LogInfo("Effect hidden in the panel: " + entry);
+        }
+
+        // The names of the cards closed with ×, as IsCardHidden and the menu's HUD button read them.
+        private List<string> HiddenList()
+        {
+            return (hiddenCards.Value ?? "").Split(';').Where(n => n.Length > 0).ToList();
+        }
+
+        private void SaveHidden(List<string> hidden)
+        {
+            MarkResize();
+            hiddenCards.Value = string.Join(";", hidden.Select(n => n.Replace(";", "")).ToArray());
+            Config.Save();
+        }
+
+        // Set to -1 when a card is hidden or shown again, so no frame's distance arrows count as
+        // laid out.
+        private int distanceArrowCacheFrame;
+
+        // A card button changed what the panel holds: the backing is rebuilt, and a controller
+        // keeps its place in the window.
+        private void RememberUiAfterContext()
+        {
+            MarkResize();
+            RememberNavPosition();
+        }
+
+        /// <summary>
+        /// Under the mouse, or selected by the controller: remembers title, body and screen rect
+        /// for DrawTooltipWindow, which draws after all windows. The body is only built then.
+        /// </summary>
+        private void HoverCheck(Rect r, string title, Func<string> body, Action act = null)
+        {
+            bool sel = NavRegister(r, act, act == null);
+            if (!HintOn(r, sel))
+            {
+                return;
+            }
+            hoverTitle = title;
+            hoverBody = body != null ? body() : "";
+            // Screen pixels, so windows of any scale can be compared.
+            Vector2 a = GUIUtility.GUIToScreenPoint(new Vector2(r.xMin, r.yMin));
+            Vector2 b = GUIUtility.GUIToScreenPoint(new Vector2(r.xMax, r.yMax));
+            hoverRect = Rect.MinMaxRect(a.x, a.y, b.x, b.y);
+            hoverSetThisFrame = true;
+        }
+
+        // A click on a member's name: the inventory closes and Update shows the position on the
+        // map; a second click before that takes it back.
+        private void ToggleMapMarker(Vector3 target)
+        {
+            if (pendingMapTarget.HasValue && pendingMapTarget.Value == target)
+            {
+                pendingMapTarget = null;
+                return;
+            }
+            pendingMapTarget = target;
+            pendingMapSince = Time.time;
+            if (InventoryGui.instance != null)
+            {
+                InventoryGui.instance.Hide();
+            }
+        }
+
+        private readonly Dictionary<string, StatusEffect> guardianEffects = new Dictionary<string, StatusEffect>();
+
+        // The guardian power's effect, found by the boss keyword in its name ("$se_eikthyr…" →
+        // GP_Eikthyr). Misses are kept too, once ObjectDB is there.
+        private StatusEffect GuardianEffect(string name)
+        {
+            StatusEffect se;
+            if (guardianEffects.TryGetValue(name, out se) || ObjectDB.instance == null)
+            {
+                return se;
+            }
+            string lower = (name + " " + L(name)).ToLowerInvariant();
+            string[] pair = GuardianKeywords.FirstOrDefault(k => lower.Contains(k[0]));
+            foreach (StatusEffect s in ObjectDB.instance.m_StatusEffects)
+            {
+                if (pair != null && s != null && s.name == pair[1])
+                {
+                    se = s;
+                    break;
+                }
+            }
+            guardianEffects[name] = se;
+            return se;
+        }
+
+        // The food's item by its name token, for its tooltip. Misses are kept too.
+        private ItemDrop.ItemData FoodItem(string name)
+        {
+            ItemDrop.ItemData item;
+            if (foodItems.TryGetValue(name, out item) || ObjectDB.instance == null)
+            {
+                return item;
+            }
+            foreach (GameObject go in ObjectDB.instance.m_items)
+            {
+                ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
+                if (drop != null && drop.m_itemData != null && drop.m_itemData.m_shared.m_name == name)
+                {
+                    item = drop.m_itemData;
+                    break;
+                }
+            }
+            foodItems[name] = item;
+            return item;
+        }
+
+        // Tooltip texts: the game's own description with its values coloured, then the time left.
+        private string FoodTooltip(FoodInfo food)
+        {
+            ItemDrop.ItemData item = FoodItem(food.Name);
+            return TooltipLine(item != null ? TooltipColors(L(item.GetTooltip()), false) : "",
+                Tr("Remaining", "Restzeit") + ": " + TooltipValue(FormatTime(food.Time), neutralValueColor.Value));
+        }
+
+        private string GuardianTooltip(StatusEffect se, float cooldown)
+        {
+            string text = se != null ? TooltipColors(L(se.GetTooltipString()), false) : "";
+            return cooldown > 0f
+                ? TooltipLine(text, Tr("Remaining", "Restzeit") + ": " + TooltipValue(FormatTime(cooldown), neutralValueColor.Value))
+                : text;
+        }
+
+        // inPanel adds the right-click hint, which only the panel's effects obey.
+        private string EffectTooltip(EffectInfo ef, bool inPanel)
+        {
+            StatusEffect se = ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(ef.Hash) : null;
+            string text = se != null ? TooltipColors(L(se.GetTooltipString()), ef.Debuff) : "";
+            if (ef.Ttl > 0f)
+            {
+                text = TooltipLine(text, Tr("Remaining", "Restzeit") + ": " + TooltipValue(FormatTime(ef.Remaining), neutralValueColor.Value));
+            }
+            if (ef.Debuff)
+            {
+                text = TooltipLine(text, TooltipValue(Tr("Debuff", "Negativer Effekt"), debuffValueColor.Value));
+            }
+            if (inPanel)
+            {
+                text = TooltipLine(text, "<color=#A0A0A0>" + Tr("Right-click: hide in the panel", "Rechtsklick: im Panel ausblenden") + "</color>");
+            }
+            return text;
+        }
+
+        private static string TooltipLine(string text, string line)
+        {
+            return string.IsNullOrEmpty(text) ? line : text.TrimEnd() + "\n" + line;
+        }
+
+        private string TooltipValue(string value, Color color)
+        {
+            return colorTooltipValues.Value ? "<color=#" + ColorUtility.ToHtmlStringRGBA(color) + ">" + value + "</color>" : value;
+        }
+
+        // The game marks values with colour tags. With ColorTooltipValues every value takes the buff
+        // or debuff colour; otherwise its own colour, rewritten once into a hex tag IMGUI reads.
+        private string TooltipColors(string text, bool debuff)
+        {
+            return anyColorTag.Replace(text ?? "", m =>
+            {
+                if (colorTooltipValues.Value)
+                {
+                    return "<color=#" + ColorUtility.ToHtmlStringRGBA(debuff ? debuffValueColor.Value : buffValueColor.Value) + ">";
+                }
+                string tag;
+                if (!fixedColors.TryGetValue(m.Value, out tag))
+                {
+                    Match c = colorTag.Match(m.Value);
+                    Color color;
+                    tag = "<color=#" + ColorUtility.ToHtmlStringRGBA(c.Success && ColorUtility.TryParseHtmlString(c.Groups[1].Value, out color)
+                        ? color : Color.white) + ">";
+                    fixedColors[m.Value] = tag;
+                }
+                return tag;
+            });
         }
 
         /// <summary>

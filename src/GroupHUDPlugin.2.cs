@@ -675,5 +675,13 @@ namespace GroupHUD {
             WriteTranslationTemplate();
             Logger.LogInfo("GroupHUD loaded.");
         }
+
+        // The ShowAllEffectsAgain switch: once on, every hidden effect shows again and the switch
+        // turns itself off.
+        private void ResetHiddenEffects() {
+            if (!showAllEffectsAgain.Value) return;
+            showAllEffectsAgain.Value = false;
+            ShowHiddenEffects();
+        }
     }
 }

@@ -16,8 +16,6 @@ using UnityEngine.UI;
 
 namespace GroupHUD
 {
-    [BepInPlugin("zalvabex.grouphud", "GroupHUD", "0.68.0")]
-    [BepInDependency("modauthor.quick_stack_store", BepInDependency.DependencyFlags.SoftDependency)]
     public partial class GroupHUDPlugin : BaseUnityPlugin
     {
         /// <summary>
@@ -199,7 +197,7 @@ namespace GroupHUD
             if (backingRoot != null) Destroy(backingRoot);
             // Saves only if something marked the config dirty.
             if (configDirty) Config.Save();
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             foreach (Texture2D t in uiTextures) { if (t != null) Destroy(t); }
             uiTextures.Clear();
         }
@@ -730,7 +728,7 @@ namespace GroupHUD
         }
 
         // Group notice: optionally styled HUD alert (so it still shows with the inventory open).
-        private void Notify(string text, bool center, bool toChat = true)
+        private void Notify(string text, bool center = true, bool toChat = true)
         {
             // When disabled, nothing is shown, not even in chat.
             if (!modEnabled.Value) return;
@@ -742,7 +740,7 @@ namespace GroupHUD
             }
             else
             {
-                ShowAlert(text, noticeSeconds.Value, HeaderGold);
+                ShowAlert(text, noticeSeconds.Value, HeaderGold, null, null, false);
             }
             if (toChat && alertsInChat.Value && Chat.instance != null) Chat.instance.AddString("[" + T("Gruppe", "Group") + "] " + text);
         }

@@ -491,6 +491,16 @@ namespace GroupHUD
             block = hudBlockRect;
             return hudBlockOk;
         }
+        // The screen rect (top-left origin) of a UI element, as ScreenRectOf measures it.
+        private static bool GuiRectOf(Component c, out Rect r)
+        {
+            return ScreenRectOf(c != null ? c.transform as RectTransform : null, out r);
+        }
+        // A value read by reflection may be a component or a GameObject; both give a component.
+        private static Component AsComponent(object o)
+        {
+            return o is GameObject go ? go.transform : o as Component;
+        }
         // Put an open window straight above the stats when they overlap, or beside them when it doesn't
         // fit above, so the moved position is what gets saved, like AvoidRect below.
         private static void AvoidHud(WinEntry w, Rect block)

@@ -657,6 +657,175 @@ namespace GroupHUD
         private bool panelGripCornerSet;
         private GUIStyle foodTimeStyle;
         #endregion
+        #region Nested types
+        // A member's stats as last received (OnVitals); LastUpdate is the local receive time.
+        private sealed class Vitals
+        {
+            public float Health, MaxHealth, Stamina, MaxStamina, Eitr, MaxEitr, Adrenaline, MaxAdrenaline, LastUpdate;
+            public List<FoodInfo> Foods = new List<FoodInfo>();
+            public List<EffectInfo> Effects = new List<EffectInfo>();
+            public string GuardianName;
+            public float GuardianCooldown;
+            public bool HasPosition;
+            public Vector3 Position;
+            public int State;               // a PlayerState, sent as its number
+            public string Emote;            // the emote, or the station token while State is Station
+        }
+        private sealed class FoodInfo
+        {
+            public string Name, IconName;
+            public float Time, BurnTime;
+        }
+        private sealed class EffectInfo
+        {
+            public string Name, IconName;
+            public int Hash;
+            public float Remaining, Ttl;
+            public bool Debuff;
+        }
+
+        private sealed class GroupState
+        {
+            public long Leader;
+            public List<GroupMember> Members = new List<GroupMember>();
+            public GroupMember Find(long peer) { return Members.Find(m => m.Peer == peer); }
+        }
+        private sealed class GroupMember
+        {
+            public long Peer, PlayerId;
+            public string Name;
+        }
+        private sealed class PendingInvite
+        {
+            public long Leader;
+            public string Name;
+            public float Time;
+        }
+        private sealed class OutgoingInvite
+        {
+            public string Name;
+            public float Time;
+        }
+        private sealed class ReadyCheckState
+        {
+            public long Asker;
+            public string AskerName;
+            public float Until, ShowUntil;
+            public Dictionary<long, bool> Answers = new Dictionary<long, bool>();
+            public bool Done;
+        }
+
+        private sealed class PingMark
+        {
+            public long Owner;
+            public string From, Label;
+            public Vector3 Pos;
+            public float Offset, Created, Until;
+            public ZDOID Target;
+            public bool Follow;
+            public Minimap.PinData Pin;
+        }
+        private sealed class GraveMark
+        {
+            public long Owner;
+            public string Name;
+            public Vector3 Pos;
+            public Minimap.PinData Pin;
+        }
+        private sealed class Alert
+        {
+            public string Text, Sub, Key;
+            public Color Color;
+            public float Until;
+            public bool Pulse;
+        }
+        private sealed class DemoFood
+        {
+            public string Name, Icon;
+            public float Burn;
+        }
+
+        /// <summary>
+        /// Sent over the network as its number, so the numbers must never change: the pop-up
+        /// logic compares 1, 2, 4, 6 and 11 directly, and an emote is 8.
+        /// </summary>
+        private enum PlayerState
+        {
+            None = 0, Sleeping = 1, InBed = 2, Swimming = 3, Fighting = 4, Mining = 5, Sitting = 6, Running = 7,
+            Emote = 8, Airborne = 9, Sneaking = 10, Combat = 11, Helm = 12, Riding = 13, Building = 14,
+            Fishing = 15, Woodcutting = 16, Afk = 17, Planting = 18, Station = 19, Action = 20
+        }
+
+        // One GroupHUD window of the frame: where it is drawn, where it rests, and how it is cut.
+        private sealed class WinEntry
+        {
+            public string Key;
+            public int Id;
+            public Rect Rect, BaseRect;
+            public float Scale;
+            public GUI.WindowFunction Func;
+            public List<Rect> Pieces;
+            public bool ChestCut, Covered;
+        }
+        private sealed class NavItem
+        {
+            public Rect Screen;
+            public Action Act;
+            public char Win;                // 'P' panel or card, 'M' menu
+        }
+        private struct BackingItem
+        {
+            public Rect R;
+            public float Alpha, Size;
+            public bool Block;
+            public int Z;
+        }
+        private sealed class RaisedCanvas
+        {
+            public Canvas C;
+            public bool Added, OrigOverride;
+            public int OrigOrder;
+        }
+
+        private enum ResizeKind { Panel, Menu, Card }
+        private struct ResizeState
+        {
+            public bool Active, Zoom, AxisX, AxisY;
+            public ResizeKind Kind;
+            public float StartScale, Scale;
+            public Vector2 StartMouse;
+            public float StartW, StartH, StartScreenX, StartScreenY, StartCardW;
+            public int Cards;
+            public float LastClick;
+            public Vector2 LastClickPos;
+        }
+        private sealed class ScrollState
+        {
+            public float Y, Max, Scale;
+            public bool Dragging;
+            public float StartMouseY, StartY, Track;
+        }
+        private sealed class CardWatch
+        {
+            public int Frame = -1;          // below 0 until first used
+            public float Until, Alpha;
+            public bool Food, Effects;
+            public bool Active { get { return Time.time < Until; } }
+        }
+        private sealed class BarLook
+        {
+            public Color Color;
+            public Sprite Sprite;
+            public BarLook(Color color) { Color = color; }
+        }
+
+        // Read by the configuration manager by field name; a null field keeps its default.
+        private sealed class ConfigurationManagerAttributes
+        {
+            public int? Order;
+            public bool? Browsable;
+        }
+        #endregion
 
         private static string trLoggedName;
         private static Dictionary<string, int> trIndex;
