@@ -22,8 +22,10 @@ namespace UnityEngine
         // Set while OnGUI runs, null otherwise.
         public static Event current { get; internal set; }
 
-        public EventType type { get; set; }
-        public EventType rawType => type;
+        EventType kind, raw;
+        public EventType type { get { return kind; } set { kind = raw = value; } }
+        // Keeps the type the event came in with, also after Use().
+        public EventType rawType => raw;
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
@@ -37,7 +39,7 @@ namespace UnityEngine
         // A used event is seen as Used by every later control and OnGUI.
         public void Use()
         {
-            type = EventType.Used;
+            kind = EventType.Used;
         }
     }
 }
