@@ -13,19 +13,25 @@ public static class Program
     const float Dt = 1f / 30f;
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     static Player me;
+    static bool networked;
 
     public static int Main(string[] args)
     {
-        string name = "Player", config = "./run";
+        string name = "Player", config = "./run", server = null, connect = null;
         for (int i = 0; i + 1 < args.Length; i += 2)
         {
             if (args[i] == "--name") name = args[i + 1];
             else if (args[i] == "--config") config = args[i + 1];
-            // --server / --connect ADDRESS:PORT: the network comes later.
+            else if (args[i] == "--server") server = args[i + 1];
+            else if (args[i] == "--connect") connect = args[i + 1];
         }
         Paths.ConfigPath = System.IO.Path.GetFullPath(config);
         System.IO.Directory.CreateDirectory(Paths.ConfigPath);
         me = StandInGame.Start(name);
+        // The game server (and a player), or a player who joins one.
+        if (server != null) StandInNetwork.Serve(server);
+        else if (connect != null) StandInNetwork.Connect(connect);
+        networked = server != null || connect != null;
         GameObject manager = new GameObject("BepInEx_Manager");
         manager.AddComponent<GroupHUD.GroupHUDPlugin>();
         PlayerLoop.RunFrame(Dt);
@@ -51,7 +57,13 @@ public static class Program
 
     static void Frames(float seconds)
     {
-        for (int n = Math.Max(1, (int)Math.Round(seconds / Dt)); n > 0; n--) PlayerLoop.RunFrame(Dt);
+        // With other hosts, waiting takes real time, so that their messages arrive meanwhile.
+        Stopwatch clock = Stopwatch.StartNew();
+        for (int n = Math.Max(1, (int)Math.Round(seconds / Dt)), i = 1; i <= n; i++)
+        {
+            PlayerLoop.RunFrame(Dt);
+            if (networked) Thread.Sleep(Math.Max(0, (int)(i * Dt * 1000 - clock.ElapsedMilliseconds)));
+        }
     }
 
     static float F(string s) { return float.Parse(s, Inv); }
@@ -135,7 +147,11 @@ public static class Program
             case "face": me.FaceTowards(V(a)); break;
             case "wait": Frames(F(a[1])); break;
             case "screen": PrintScreen(); break;
-            // "hit NAME N" comes with the network.
+            case "hit":
+                Player target = Player.GetAllPlayers().Find(p => p != me && p.GetPlayerName() == a[1]);
+                if (target == null) throw new ArgumentException("no player " + a[1]);
+                me.Attack(target, F(a[2]));
+                break;
             default: System.Console.WriteLine("unknown command: " + a[0]); break;
         }
     }
@@ -144,10 +160,20 @@ public static class Program
     {
         foreach (var (text, r, _) in GUIStandIn.LastFrame)
             System.Console.WriteLine(string.Format(Inv, "  [{0:0},{1:0} {2:0}x{3:0}] {4}", r.x, r.y, r.width, r.height, text.Replace("\n", "\\n")));
+        if (UITooltip.Shown != null) System.Console.WriteLine("  tooltip " + UITooltip.Shown);
+        if (Hud.instance.m_hoverName.text.Length > 0) System.Console.WriteLine("  crosshair " + Hud.instance.m_hoverName.text.Replace("\n", "\\n"));
+        // The inventory window with the controller's yellow frame.
+        UIGroupHandler active = InventoryGui.IsVisible() ? InventoryGui.instance.m_uiGroups[InventoryGui.instance.ActiveGroup] : null;
+        if (active != null && active.m_enableWhenActiveAndGamepad.activeSelf) System.Console.WriteLine("  inventory window " + active.gameObject.name);
         foreach (EnemyHud.HudData h in EnemyHud.instance.m_huds.Values)
             System.Console.WriteLine("  head " + h.m_name.text + " #" + ColorUtility.ToHtmlStringRGB(h.m_name.color));
         if (Minimap.IsOpen())
+        {
+            System.Console.WriteLine(string.Format(Inv, "  map centre ({0:0}, {1:0})", Minimap.instance.m_mapCenter.x, Minimap.instance.m_mapCenter.z));
             foreach (Minimap.PinData p in Minimap.instance.m_pins)
                 System.Console.WriteLine(string.Format(Inv, "  pin {0} ({1:0}, {2:0})", p.m_NamePinData?.PinNameText.text ?? p.m_name, p.m_pos.x, p.m_pos.z));
+        }
+        // An empty line ends the screen.
+        System.Console.WriteLine();
     }
 }

@@ -649,6 +649,29 @@ namespace GroupHUD
       return lookName + "\n" + tag + " " + T("Einladen", "Invite");
     }
 
+    // The look-at invite hint in the game's own hover text next to the crosshair, when the
+    // crosshair shows nothing else; DrawLookInviteHint then stays away.
+    [HarmonyPatch(typeof(Hud), "UpdateCrosshair")]
+    private static class CrosshairInviteHintPatch
+    {
+      private static void Postfix(Hud __instance) { if (instance != null) instance.ShowLookInviteAtCrosshair(__instance); }
+    }
+
+    private void ShowLookInviteAtCrosshair(Hud hud)
+    {
+      if (!hoverNameLooked)
+      {
+        hoverNameField = AccessTools.Field(typeof(Hud), "m_hoverName");
+        hoverNameTextProp = hoverNameField != null ? AccessTools.Property(hoverNameField.FieldType, "text") : null;
+        hoverNameLooked = true;
+      }
+      object label = hoverNameTextProp != null ? hoverNameField.GetValue(hud) : null;
+      string text = label != null ? LookInviteHoverText() : null;
+      if (string.IsNullOrEmpty(text) || !string.IsNullOrEmpty(hoverNameTextProp.GetValue(label) as string)) return;
+      hoverNameTextProp.SetValue(label, text);
+      lookHintVanillaFrame = Time.frameCount;
+    }
+
     private static bool InSight(Camera cam, Player me, Player target)
     {
       Vector3 from = cam.transform.position;

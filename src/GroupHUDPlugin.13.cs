@@ -433,8 +433,29 @@ namespace GroupHUD
                 return true;
             // Only "Joy" buttons are withheld, so keyboard input still reaches the game.
             if (instance == null || !instance.navFocus || navOwnRead || name == null || !name.StartsWith("Joy", StringComparison.Ordinal)) return false;
-            if (instance.TabMode && (name == "JoyButtonB" || name == "JoyButtonY" || name == "JoyInventory")) return false; // own handling
+            // Moving windows with the pad uses B and Y itself.
+            if (instance.TabMode && instance.padMoveKey == null && (name == "JoyButtonB" || name == "JoyButtonY" || name == "JoyInventory")) return false; // own handling
             return true;
+        }
+
+        // The controller lock: a button that BlockPadInput holds back reads as not pressed, and the
+        // game's own read is skipped.
+        [HarmonyPatch]
+        private static class ControllerInputBlockPatch
+        {
+            private static IEnumerable<MethodBase> TargetMethods()
+            {
+                foreach (string name in new string[] { "GetButtonDown", "GetButton", "GetButtonUp" })
+                    yield return AccessTools.Method(typeof(ZInput), name, new Type[] { typeof(string) }, null);
+            }
+
+            private static bool Prefix(string name, ref bool __result)
+            {
+                if (!BlockPadInput(name)) return true;
+                LogBlocked(name);
+                __result = false;
+                return false;
+            }
         }
         private static Array VanillaUiGroups()
         {
@@ -454,6 +475,53 @@ namespace GroupHUD
         {
             return TabMode && modEnabled.Value && showMenu.Value && ControllerInUse()
                 && InventoryGui.IsVisible() && menuTarget && menuProgress >= 1f && !TypingInText();
+        }
+
+        // The game's inventory: its group switch (LB/RB), opening and closing. Our own switches
+        // (tabRouting) always pass.
+        [HarmonyPatch(typeof(InventoryGui))]
+        private static class InventoryGuiPatch
+        {
+            [HarmonyPrefix, HarmonyPatch("SetActiveGroup")]
+            private static bool SetActiveGroup() { return tabRouting || instance == null || instance.RouteTabPress(); }
+
+            [HarmonyPostfix, HarmonyPatch("Show")]
+            private static void Show() { if (instance != null) instance.OnInventoryShow(); }
+
+            [HarmonyPrefix, HarmonyPatch("Hide")]
+            private static void Hide() { if (instance != null && InventoryGui.IsVisible()) instance.OnInventoryHide(); }
+        }
+
+        // An LB/RB press goes to our next stop while our tabs are available; any other switch by
+        // the game waits while we have the focus, so its groups stay off. False skips the game's switch.
+        private bool RouteTabPress()
+        {
+            int dir = PadDown("JoyTabRight") ? 1 : PadDown("JoyTabLeft") ? -1 : 0;
+            if (dir == 0 || !GroupHudTabAvailable()) return !navFocus;
+            if (lastRouteFrame != Time.frameCount) GoToStop(NextStop(CurrentStop(), dir));
+            return false;
+        }
+
+        // Reopening in LB/RB mode brings back the stop the inventory was closed in: a vanilla
+        // window at once, held for a few frames against the game's own choice; the panel and the
+        // menu once they have items (restorePending, RestoreLastStopAfterOpen).
+        private void OnInventoryShow()
+        {
+            invClosing = false; invHidden = false; restoredOnShow = false;
+            if (!TabMode || !ControllerInUse() || lastStop == int.MinValue) return;
+            reopenTarget = lastStop; reopenCheckFrame = Time.frameCount + 30;
+            if (lastStop < 0 || (lastStop == 0 && !ContainerOpen())) return;
+            restoreTarget = lastStop; restoreGuardUntil = Time.frameCount + 5; restoredOnShow = true;
+        }
+
+        // Closing: the stop the inventory is left in is remembered for reopening and keeps its
+        // yellow frame while the windows slide out.
+        private void OnInventoryHide()
+        {
+            invHidden = true; invClosing = true; closingTime = Time.unscaledTime;
+            if (liveStop != int.MinValue) lastStop = liveStop;
+            closingStop = lastStop;
+            closingFrameWin = closingStop == -3 ? 'M' : closingStop == -2 ? 'P' : '\0';
         }
 
         // Switches the visible vanilla groups OFF, keeping all group objects alive.

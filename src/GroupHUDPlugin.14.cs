@@ -726,7 +726,7 @@ namespace GroupHUD
                     }
                     if (type != null)
                     {
-                        method = AccessTools.Method(type, handler[1]);
+                        method = FindControllerMethod(type, handler[1]);
                     }
                 }
                 catch
@@ -738,6 +738,43 @@ namespace GroupHUD
                     // skipped, and resolution happens lazily during enumeration.
                     yield return new KeyValuePair<MethodBase, string>(method, handler[2]);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Another mod's controller handler is held back while GroupHUD has the controller, and with
+        /// QuickStackOnlyInInventory while a window other than the inventory or the chest is active.
+        /// A handler that is not found is logged and skipped.
+        /// </summary>
+        [HarmonyPatch]
+        private static class OtherModControllerPatch
+        {
+            // Runs first without a target; false (nothing found) skips the class.
+            private static bool Prepare(MethodBase original)
+            {
+                if (original != null)
+                {
+                    return true;
+                }
+                List<KeyValuePair<MethodBase, string>> found = OtherModControllerHandlers().ToList();
+                foreach (string[] handler in otherModControllerHandlers)
+                {
+                    bool ok = found.Any(f => f.Value == handler[2]);
+                    instance!.Logger.LogInfo("Controller: " + handler[2] + (ok ? " is held back while GroupHUD has the controller."
+                        : " not found (" + handler[0] + "." + handler[1] + "), skipped."));
+                }
+                return found.Count > 0;
+            }
+
+            private static IEnumerable<MethodBase> TargetMethods()
+            {
+                return OtherModControllerHandlers().Select(f => f.Key);
+            }
+
+            private static bool Prefix()
+            {
+                return instance == null || !InventoryGui.IsVisible() || !(instance.navFocus
+                    || (instance.quickStackOnlyInInventory.Value && InventoryGui.instance.ActiveGroup > 1));
             }
         }
 

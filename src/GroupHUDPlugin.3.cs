@@ -208,6 +208,19 @@ namespace GroupHUD
         private bool NoFriendlyFire { get { return serverSynced ? syncedNoFriendlyFire : noFriendlyFire.Value; } }
         private bool ShowOnMap { get { return serverSynced ? syncedShowOnMap : showOnMap.Value; } }
 
+        // No friendly fire: a hit by one group member on another is dropped.
+        [HarmonyPatch(typeof(Character), "Damage")]
+        private static class NoFriendlyFirePatch
+        {
+            private static bool Prefix(Character __instance, HitData hit)
+            {
+                Player target = __instance as Player, attacker = hit.GetAttacker() as Player;
+                return instance == null || !instance.NoFriendlyFire || group == null || target == null || attacker == null || target == attacker
+                    || !group.Members.Exists(m => m.PlayerId == target.GetPlayerID())
+                    || !group.Members.Exists(m => m.PlayerId == attacker.GetPlayerID());
+            }
+        }
+
         /// <summary>
         /// A new ZRoutedRpc instance means a new session. The RPCs are registered again and all
         /// per-session state is reset, so members, invites, pins and vitals from the previous world

@@ -606,5 +606,15 @@ namespace GroupHUD
             // Grave positions are shared only while in a group.
             if (group != null) SendToGroup("GRAVE|" + Clean(OwnName()) + "|" + F(pos.x) + "|" + F(pos.y) + "|" + F(pos.z));
         }
+
+        // The game leaves the local player's tombstone where the player died.
+        [HarmonyPatch(typeof(Player), "CreateTombStone")]
+        private static class OwnTombStonePatch
+        {
+            private static void Postfix(Player __instance)
+            {
+                if (instance != null && __instance == Player.m_localPlayer) instance.OnOwnTombStone(__instance.transform.position);
+            }
+        }
     }
 }

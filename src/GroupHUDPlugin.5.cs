@@ -229,9 +229,9 @@ namespace GroupHUD
             if (name.IndexOf("SecondaryAttack", StringComparison.OrdinalIgnoreCase) >= 0 && !name.StartsWith("Joy", StringComparison.Ordinal))
             {
                 KeyboardShortcut use = pingKey.Value;
-                // True when the right mouse button is the ping key and its modifiers are held, so
-                // the input belongs to the ping.
-                if (use.MainKey == KeyCode.Mouse1 && ShortcutModsHeld(use))
+                // True when the middle mouse button (the secondary attack) is the ping key and its
+                // modifiers are held, so the input belongs to the ping.
+                if (use.MainKey == KeyCode.Mouse2 && ShortcutModsHeld(use))
                     return true;
             }
             if (!name.StartsWith("Joy", StringComparison.Ordinal))

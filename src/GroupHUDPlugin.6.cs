@@ -471,6 +471,41 @@ namespace GroupHUD
             col.a = 1f;
             return col;
         }
+
+        // Names over heads, after the game placed them each frame.
+        [HarmonyPatch(typeof(EnemyHud), "UpdateHuds")]
+        private static class NamesAboveHeadsPatch
+        {
+            private static void Postfix(EnemyHud __instance) { if (instance != null) instance.ColorNamesAboveHeads(__instance); }
+        }
+
+        // A group member's name shows dead, low on health, in combat or in its colour; everyone
+        // else's, and all of them with the setting off, get the game's own colour back.
+        private void ColorNamesAboveHeads(EnemyHud hud)
+        {
+            if (!hudsLookedUp) { hudsField = AccessTools.Field(typeof(EnemyHud), "m_huds"); hudsLookedUp = true; }
+            System.Collections.IDictionary huds = hudsField != null ? hudsField.GetValue(hud) as System.Collections.IDictionary : null;
+            if (huds == null) return;
+            bool on = modEnabled.Value && colorNamesAboveHeads.Value && group != null;
+            foreach (EnemyHud.HudData h in huds.Values)
+            {
+                Player p = h.m_character as Player;
+                GroupMember m = on && p != null ? group.Members.Find(x => x.PlayerId == p.GetPlayerID()) : null;
+                Color original;
+                if (m == null)
+                {
+                    if (originalNameColors.TryGetValue(h.m_name, out original)) { h.m_name.color = original; originalNameColors.Remove(h.m_name); }
+                    continue;
+                }
+                if (!originalNameColors.ContainsKey(h.m_name)) originalNameColors[h.m_name] = h.m_name.color;
+                Vitals v;
+                bool known = Received.TryGetValue(m.Peer, out v) && Time.time - v.LastUpdate < 5f;
+                bool dead = p.IsDead() || (known && v.Health <= 0f);
+                bool low = known && lowHealthWarning.Value > 0f && v.MaxHealth > 0f && v.Health / v.MaxHealth <= lowHealthWarning.Value;
+                bool fighting = known && (v.State == (int)PlayerState.Combat || v.State == (int)PlayerState.Fighting);
+                h.m_name.color = dead ? DeadNameColor : low ? LowHealthRed : fighting ? CombatNameColor : NameColorFor(m.Name);
+            }
+        }
         private Texture2D MakeRoundedTexture(Color fill, Color border)
         {
             int s = UiTexSize;

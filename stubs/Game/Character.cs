@@ -291,6 +291,7 @@ public class Player : Humanoid
             registeredOn.Register<string>(DamageRpc, OnDamageRpc);
         }
         if (!m_dead) UpdateLocalInput();
+        QuickStackStore.KeybindChecker.Player_Update_Patch.HandleControllerKeys(this);   // another mod's hook (stubs/Other)
     }
 
     // The crosshair object, Use and the attacks, as the game reads them each frame.

@@ -64,6 +64,28 @@ internal static class GameUi
         return owner.transform as RectTransform ?? Fill(owner.name + "_ui", owner.transform);
     }
 
+    // Whether the pointer at mouse (bottom-left origin) reaches the element: no raycast target of a
+    // higher-sorted canvas that takes clicks (one with a GraphicRaycaster) lies over it.
+    internal static bool PointerReaches(RectTransform rt, Vector2 mouse)
+    {
+        if (!ScreenRect(rt).Contains(mouse)) return false;
+        int order = SortingOrder(rt);
+        foreach (Graphic g in Object.FindObjectsOfType<Graphic>())
+            if (g.enabled && g.raycastTarget && g.rectTransform != null && !g.transform.IsChildOf(rt) && SortingOrder(g.transform) > order
+                && g.GetComponentInParent<GraphicRaycaster>() != null && ScreenRect(g.rectTransform).Contains(mouse))
+                return false;
+        return true;
+    }
+
+    // The order of the nearest canvas that sorts on its own, else that of the root canvas.
+    private static int SortingOrder(Transform t)
+    {
+        Canvas[] above = t.GetComponentsInParent<Canvas>();
+        foreach (Canvas c in above)
+            if (c.overrideSorting) return c.sortingOrder;
+        return above.Length > 0 ? above[above.Length - 1].sortingOrder : 0;
+    }
+
     // Screen rectangle (pixels, bottom-left origin) of an overlay UI element.
     internal static Rect ScreenRect(RectTransform rt)
     {

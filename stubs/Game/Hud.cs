@@ -242,10 +242,13 @@ public class UITooltip : MonoBehaviour
     private static Text tooltipText;
     public string m_text = "";
 
+    // The text of the tooltip on screen, null when none shows (read by the host's screen).
+    public static string Shown => m_tooltip != null && m_tooltip.activeInHierarchy ? tooltipText.text : null;
+
     private void Update()
     {
         Vector2 mouse = Input.mousePosition;
-        bool over = GameUi.ScreenRect((RectTransform)transform).Contains(mouse);
+        bool over = GameUi.PointerReaches((RectTransform)transform, mouse);
         if (over && owner != this) Show(mouse);
         else if (!over && owner == this) Hide();
     }

@@ -82,7 +82,7 @@ public class InventoryGrid : MonoBehaviour
 }
 
 // The inventory screen: the player's grid, the character overview, crafting, and a chest when one is
-// open. Tab (or the controller's inventory button) opens and closes it; B closes it; LB/RB change
+// open. Tab (or the controller's inventory button) opens and closes it; Use (E) and B close it; LB/RB change
 // the active window.
 public class InventoryGui : MonoBehaviour
 {
@@ -210,7 +210,7 @@ public class InventoryGui : MonoBehaviour
                 Show(null);
             return;
         }
-        if (ZInput.GetButtonDown("Inventory") || ZInput.GetButtonDown("JoyInventory") || ZInput.GetButtonDown("JoyButtonB") || p == null || p.IsDead())
+        if (ZInput.GetButtonDown("Inventory") || ZInput.GetButtonDown("Use") || ZInput.GetButtonDown("JoyInventory") || ZInput.GetButtonDown("JoyButtonB") || p == null || p.IsDead())
         {
             Hide();
             return;

@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -15,6 +16,8 @@ using UnityEngine;
 //   P peer name user id x y z dx dy dz public   a player's own state (client → server, when it changes)
 //   L P-fields P-fields …             server → all: the player list, server first
 //   R sender target method param…     a routed call (client → server → target)
+// Tombstones are world objects that everybody sees: each peer sends where its own stand (routed call
+// "TombStones" to everybody, "name,x,y,z;…"), and the others keep copies of them.
 // Sockets are read on background threads; everything they bring is handled in Update, on the frame loop.
 public class StandInNetwork : MonoBehaviour
 {
@@ -32,10 +35,11 @@ public class StandInNetwork : MonoBehaviour
     private readonly List<KeyValuePair<long, string[]>> entries = new List<KeyValuePair<long, string[]>>();
     private readonly Dictionary<long, Player> remote = new Dictionary<long, Player>();
     private readonly Dictionary<long, string> names = new Dictionary<long, string>();
+    private readonly Dictionary<long, List<TombStone>> copies = new Dictionary<long, List<TombStone>>();
     private TcpListener listener;
     private Conn server;
     private ZRoutedRpc wiredOn;
-    private string lastOwn;
+    private string lastOwn, lastTombs;
     private bool listDirty;
 
     private bool IsServer => listener != null;
@@ -137,6 +141,7 @@ public class StandInNetwork : MonoBehaviour
         {
             wiredOn = rpc;
             rpc.m_transport = Transmit;
+            rpc.Register<string>("TombStones", OnTombStones);
         }
         while (inbox.TryDequeue(out KeyValuePair<Conn, string> item))
         {
@@ -163,6 +168,34 @@ public class StandInNetwork : MonoBehaviour
             foreach (KeyValuePair<long, string[]> e in entries) l.AddRange(e.Value);
             foreach (Conn c in clients) Send(c, l.ToArray());
             ApplyList(l.ToArray());
+        }
+        List<string> tombs = new List<string>();
+        foreach (TombStone t in FindObjectsOfType<TombStone>())
+        {
+            Vector3 p = t.transform.position;
+            if (!copies.Values.Any(c => c.Contains(t))) tombs.Add(t.m_ownerName + "," + F(p.x) + "," + F(p.y) + "," + F(p.z));
+        }
+        string tombLine = string.Join(";", tombs);
+        if (tombLine != lastTombs && rpc != null)
+        {
+            lastTombs = tombLine;
+            rpc.InvokeRoutedRPC(ZRoutedRpc.Everybody, "TombStones", tombLine);
+        }
+    }
+
+    private void OnTombStones(long sender, string msg)
+    {
+        if (sender == Own) return;
+        if (copies.TryGetValue(sender, out List<TombStone> old)) foreach (TombStone t in old) if (t != null) Destroy(t.gameObject);
+        List<TombStone> now = copies[sender] = new List<TombStone>();
+        foreach (string t in msg.Split(';', StringSplitOptions.RemoveEmptyEntries))
+        {
+            string[] f = t.Split(',');
+            GameObject go = new GameObject("Player_tombstone");
+            go.transform.position = new Vector3(P(f[1]), P(f[2]), P(f[3]));
+            TombStone stone = go.AddComponent<TombStone>();
+            stone.m_ownerName = f[0];
+            now.Add(stone);
         }
     }
 
@@ -269,7 +302,11 @@ public class StandInNetwork : MonoBehaviour
             Vector3 pos = new Vector3(P(l[i + 4]), P(l[i + 5]), P(l[i + 6]));
             Vector3 look = new Vector3(P(l[i + 7]), P(l[i + 8]), P(l[i + 9]));
             net.m_remotePlayers.Add(new ZNet.PlayerInfo { m_name = name, m_characterID = id, m_position = pos, m_publicPosition = l[i + 10] == "1" });
-            if (!names.ContainsKey(peer)) System.Console.WriteLine("[net] " + name + " joined");
+            if (!names.ContainsKey(peer))
+            {
+                System.Console.WriteLine("[net] " + name + " joined");
+                lastTombs = null;   // the newcomer learns where our tombstones stand
+            }
             names[peer] = name;
             remote.TryGetValue(peer, out Player p);
             if (p != null && (id.IsNone() || p.GetComponent<ZNetView>().GetZDO().m_uid != id)) { Destroy(p.gameObject); p = null; }
