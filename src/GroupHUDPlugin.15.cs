@@ -55,7 +55,7 @@ namespace GroupHUD
             float clockLeftEdge = 20f;
             float rightEdge = width - GraveCheckRange;
             const float titleH = 26f;
-            const float rightGroup = 56f;
+            const float rightGroup = 86f;
             float titleMaxCenter = clockLeftEdge + rightEdge - rightGroup;
 
             float wantCol1, wantCol2;
@@ -104,6 +104,11 @@ namespace GroupHUD
                     : lockWindows.Value
                     ? NowClick(Tr("locked – nothing moves", "gesperrt – nichts verschiebt sich"), Tr("unlock – then move, resize and separate the players' cards", "entsperren – dann verschieben, skalieren und die Karten der Spieler trennen"))
                     : NowClick(Tr("unlocked – drag to move, grip to resize", "entsperrt – ziehen verschiebt, Griff ändert die Größe"), Tr("lock", "sperren"), Tr("The chain button on the panel separates the players' cards", "Der Kettenknopf am Panel trennt die Karten der Spieler")));
+            // The small layout button left of the lock switches the MenuLayout setting.
+            Rect layoutRect = new Rect(lockRect.x - 26 - 4, lockRect.y, 26, 20);
+            if (GUI.Button(layoutRect, GUIContent.none, collapseButtonStyle)) uiActions.Enqueue(ToggleMenuLayout);
+            DrawLayoutIcon(layoutRect, !MenuHorizontal);
+            if (HintOn(layoutRect, NavRegister(layoutRect, ToggleMenuLayout))) SetHint(layoutRect, LayoutHint(MenuHorizontal));
             y += titleH;
             y = DrawSeparator(x, y, innerW, true);
 

@@ -54,8 +54,8 @@ public class PatchTests
     {
         using var h = new HostRun();
         h.Write(Cfg, Controller(""));
-        // RB to the menu, D-pad up to the lock, A: move; B cancels; A, move, A saves.
-        string output = h.Run("pad JoyInventory\nwait 1\nscreen\npad JoyTabRight\nwait 0.3\npad JoyDPadUp\nwait 0.3\nscreen\n"
+        // RB to the menu, D-pad up and right to the lock, A: move; B cancels; A, move, A saves.
+        string output = h.Run("pad JoyInventory\nwait 1\nscreen\npad JoyTabRight\nwait 0.3\npad JoyDPadUp\nwait 0.3\npad JoyDPadRight\nwait 0.3\nscreen\n"
             + "pad JoyButtonA\nwait 0.3\nstick L 1 0\nwait 0.5\nstick L 0 0\npad JoyButtonB\nwait 0.3\nscreen\n"
             + "pad JoyButtonA\nwait 0.3\nstick L 1 0\nwait 0.5\nstick L 0 0\nscreen\npad JoyButtonA\nwait 0.3\nscreen");
         List<string> s = Screens(output);

@@ -106,16 +106,17 @@ public class UiTests
     }
 
     [Fact]
-    public void Job10_MenuCollapsesAndUnlocksByClick()
+    public void Job10_MenuCollapsesUnlocksAndSwitchesLayoutByClick()
     {
         using var h = new HostRun();
-        // Collapse at 1362,40; collapsed, the menu is narrower: lock at 1183, collapse at 1207.
-        string output = h.Run("inventory\nwait 1\nclick 1362 40\nwait 0.3\nscreen\nclick 1183 40\nwait 0.3\nclick 1207 40\nwait 0.3\nscreen");
+        // Collapse at 1362,40, layout at 1308,40; collapsed, the menu is narrower: lock at 1183, collapse at 1207.
+        string output = h.Run("inventory\nwait 1\nclick 1362 40\nwait 0.3\nscreen\nclick 1183 40\nwait 0.3\nclick 1207 40\nwait 0.3\nscreen\nclick 1308 40\nwait 0.3");
         List<string> s = Screens(output);
         Assert.True(Shows(s[0], "No group") && !Shows(s[0], "Players online"), s[0]);
         Assert.True(Shows(s[1], "Players online"), s[1]);
         Assert.Contains("] Windows unlocked – move, resize and separate the players' cards (chain button).", s[1]);
         Assert.Equal("false", Setting(h, "LockWindows"));
+        Assert.Equal("Vertical", Setting(h, "MenuLayout"));
     }
 
     [Fact]
@@ -126,12 +127,12 @@ public class UiTests
         // menu and a drag moves it.
         List<string> s = Screens(h.Run("inventory\nwait 1\ndrag 1100 70 700 300\nwait 0.3\nscreen\nclick 1338 40\nwait 0.3\n"
             + "drag 1382 116 1482 176\nwait 0.3\ndrag 1100 70 700 300\nwait 0.3\nscreen"));
-        Assert.Equal((1164f, 33f), At(s[0], "Group"));
+        Assert.Equal((1152f, 33f), At(s[0], "Group"));
         Assert.True(At(s[1], "Group").X < 900f && At(s[1], "Group").Y > 200f, s[1]);
         Assert.InRange(float.Parse(Setting(h, "MenuX"), CultureInfo.InvariantCulture), 600f, 620f);
         Assert.Equal("1", Setting(h, "MenuScale"));
         File.WriteAllText(h.File(Cfg), File.ReadAllText(h.File(Cfg)).Replace("ResetWindows = false", "ResetWindows = true"));
-        Assert.Equal((1164f, 33f), At(Screens(h.Run("inventory\nwait 1\nscreen"))[0], "Group"));
+        Assert.Equal((1152f, 33f), At(Screens(h.Run("inventory\nwait 1\nscreen"))[0], "Group"));
         Assert.Equal("false", Setting(h, "ResetWindows"));
     }
 
