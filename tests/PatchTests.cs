@@ -101,11 +101,15 @@ public class PatchTests
     }
 
     [Fact]
-    public void Job24_AltMiddleMouseIsAPingNotASecondaryAttack()
+    public void Job24_PingChordsAreNoAttackAndDrawNoWeapon()
     {
         using var h = new HostRun();
         h.Write(Cfg, Controller(""));
         Assert.Contains("Controller lock: blocked SecondaryAttack for Player.UpdateLocalInput", h.Run("key LeftAlt+Mouse2\nwait 0.2"));
+        // R3 alone draws the weapon; LB + R3 pings and leaves it drawn.
+        string output = h.Run("pad JoyRStick\nwait 0.3\npadhold JoyLBumper\npad JoyRStick\nscreen\npadrelease JoyLBumper\nwait 0.3");
+        Assert.Contains("Ping: nothing in sight", output);
+        Assert.Single(Regex.Matches(output, @"\[game\] weapon"));
     }
 
     [Fact]

@@ -173,7 +173,7 @@ public class Player : Humanoid
     public float m_maxAdrenaline;
     public StatusEffect m_guardianSE;
     public float m_guardianPowerCooldown;
-    public bool m_sleeping, m_inBed, m_sitting, m_riding, m_placeMode;
+    public bool m_sleeping, m_inBed, m_sitting, m_riding, m_placeMode, m_weaponDrawn;
     public GameObject m_controlledShip;
     public CraftingStation m_currentStation;
     // Where the player looks; the main camera follows the local player's eyes.
@@ -304,6 +304,8 @@ public class Player : Humanoid
         Character target = hovering != null ? hovering.GetComponentInParent<Character>() : null;
         if (ZInput.GetButtonDown("Attack") || ZInput.GetButtonDown("JoyAttack")) Attack(target, 10f);
         if (ZInput.GetButtonDown("SecondaryAttack") || ZInput.GetButtonDown("JoySecondaryAttack")) Attack(target, 20f);
+        // R3 draws or sheathes the weapon.
+        if (ZInput.GetButtonDown("JoyHide")) System.Console.WriteLine((m_weaponDrawn = !m_weaponDrawn) ? "[game] weapon drawn" : "[game] weapon sheathed");
     }
 
     private GameObject FindHoverObject(float range)
