@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -10,6 +15,8 @@ using Xunit;
 // config folder, and hands back what it printed.
 public sealed class HostRun : IDisposable
 {
+    public const string Cfg = "zalvabex.grouphud.cfg";
+
     public readonly string Config = Directory.CreateTempSubdirectory("ghud-").FullName;
 
     public void Dispose() { Directory.Delete(Config, true); }
@@ -42,5 +49,37 @@ public sealed class HostRun : IDisposable
         if (!p.WaitForExit(timeoutSeconds * 1000)) { p.Kill(true); throw new TimeoutException(output.IsCompleted ? output.Result : "no output"); }
         Assert.Equal(0, p.ExitCode);
         return output.Result;
+    }
+
+    // Plays one script per player at once: the first host is the server, the others join it on a
+    // free port. Each script starts when all are connected; a networked wait takes real time.
+    public static string[] Play(params (string name, string script, string cfg)[] players)
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        string address = "127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        var runs = new List<(HostRun h, Process p, StringBuilder head)>();
+        try
+        {
+            foreach (var (name, _, cfg) in players)
+            {
+                var h = new HostRun();
+                if (cfg != null) h.Write(Cfg, cfg);
+                Process p = Start(name, h.Config, runs.Count == 0 ? "--server" : "--connect", address);
+                var head = new StringBuilder();
+                for (string l = ""; l != null && !l.StartsWith("[net] "); head.AppendLine(l)) l = p.StandardOutput.ReadLine();
+                runs.Add((h, p, head));
+            }
+            var rest = runs.Select(r => r.p.StandardOutput.ReadToEndAsync()).ToArray();
+            for (int i = 0; i < runs.Count; i++)
+            {
+                runs[i].p.StandardInput.Write(players[i].script.Trim() + "\nquit\n");
+                runs[i].p.StandardInput.Close();
+            }
+            foreach (var r in runs) if (!r.p.WaitForExit(120000)) r.p.Kill(true);
+            return runs.Select((r, i) => r.head + rest[i].Result).ToArray();
+        }
+        finally { foreach (var r in runs) { r.p.Dispose(); r.h.Dispose(); } }
     }
 }

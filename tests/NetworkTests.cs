@@ -5,46 +5,14 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Xunit;
+using static HostRun;
 
 // Jobs 6, 7, 12–17, 19 and 20 between two or three hosts on 127.0.0.1, as players type them.
 public class NetworkTests
 {
-    const string Cfg = "zalvabex.grouphud.cfg";
     const string Chat = "[10 - Messages]\nAlertsInChat = true\n[State]\nConfigVersion = 28\n";
     const string Join = "wait 1\n/group invite Bo\nwait 1\n";      // Ann (the server) invites Bo …
     const string Accept = "wait 2\n/group accept\n";                // … who accepts one second later
-
-    // Plays one script per player at once: the first host is the server, the others join it on a
-    // free port. Each script starts when all are connected; a networked wait takes real time.
-    static string[] Play(params (string name, string script, string cfg)[] players)
-    {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        string address = "127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        var runs = new List<(HostRun h, Process p, StringBuilder head)>();
-        try
-        {
-            foreach (var (name, _, cfg) in players)
-            {
-                var h = new HostRun();
-                if (cfg != null) h.Write(Cfg, cfg);
-                Process p = HostRun.Start(name, h.Config, runs.Count == 0 ? "--server" : "--connect", address);
-                var head = new StringBuilder();
-                for (string l = ""; l != null && !l.StartsWith("[net] "); head.AppendLine(l)) l = p.StandardOutput.ReadLine();
-                runs.Add((h, p, head));
-            }
-            var rest = runs.Select(r => r.p.StandardOutput.ReadToEndAsync()).ToArray();
-            for (int i = 0; i < runs.Count; i++)
-            {
-                runs[i].p.StandardInput.Write(players[i].script.Trim() + "\nquit\n");
-                runs[i].p.StandardInput.Close();
-            }
-            foreach (var r in runs) if (!r.p.WaitForExit(120000)) r.p.Kill(true);
-            return runs.Select((r, i) => r.head + rest[i].Result).ToArray();
-        }
-        finally { foreach (var r in runs) { r.p.Dispose(); r.h.Dispose(); } }
-    }
 
     [Fact]
     public void Job6_GroupCommandsBetweenThreePlayers()

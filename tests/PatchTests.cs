@@ -1,52 +1,21 @@
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 using Xunit;
+using static HostRun;
 using static UiTests;
 
 // The plug-in's hooks into the game, as a player meets them through the host: jobs 24 (controller),
-// 27 (another mod's controller handler), 16 (shared grave), 21 (no friendly fire), 22 (names over
-// heads) and the invite hint and key of 13.
+// 27 (another mod's controller handler), 21 (no friendly fire), 22 (names over heads) and the
+// invite hint and key of 13; the shared grave (16) is in NetworkTests.
 public class PatchTests
 {
-    // Each screen's lines (indented, ended by an empty line), the crosshair and inventory lines too.
-    static List<string> Screens(string output)
-    {
-        var screens = new List<string>();
-        string cur = "";
-        foreach (string l in output.Replace("\r", "").Split('\n'))
-            if (l.StartsWith("  ")) cur += l + "\n";
-            else if (l.Length == 0) { screens.Add(cur); cur = ""; }
-        return screens;
-    }
-
     static string Controller(string lines) { return Settings("[03 - Controller]\nLogControllerButtons = true\n" + lines); }
 
     // Ann is the game server (and a player), Bo joins; each runs a script; both outputs.
     static (string Ann, string Bo) TwoPlayers(string annScript, string boScript, string annSettings = "")
     {
-        using var a = new HostRun();
-        using var b = new HostRun();
-        a.Write(Cfg, Settings(annSettings));
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        string address = "127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        using Process ann = HostRun.Start("Ann", a.Config, "--server", address);
-        string line = ann.StandardOutput.ReadLine();
-        while (line != null && !line.StartsWith("[net] server on")) line = ann.StandardOutput.ReadLine();
-        Task<string> annOut = ann.StandardOutput.ReadToEndAsync();
-        using Process bo = HostRun.Start("Bo", b.Config, "--connect", address);
-        Task<string> boOut = bo.StandardOutput.ReadToEndAsync();
-        ann.StandardInput.Write(annScript + "\nquit\n");
-        bo.StandardInput.Write(boScript + "\nquit\n");
-        ann.StandardInput.Close();
-        bo.StandardInput.Close();
-        Assert.True(ann.WaitForExit(60000) && bo.WaitForExit(60000));
-        return (annOut.Result, boOut.Result);
+        string[] o = Play(("Ann", annScript, Settings(annSettings)), ("Bo", boScript, null));
+        return (o[0], o[1]);
     }
 
     [Fact]
@@ -139,13 +108,6 @@ public class PatchTests
         Assert.True(Shows(s[1], "15 / 25") && s[1].Contains("head Bo #FFD138"), s[1]);
         Assert.True(Shows(s[2], "15 / 25") && s[2].Contains("head Bo #55AAFF"), s[2]);
         Assert.Contains("head Bo #FFFFFF", s[3]);
-    }
-
-    [Fact]
-    public void Job16_GraveSharedAsAMapPin()
-    {
-        var (ann, _) = TwoPlayers("wait 1.5\n/group invite Bo\nwait 6\nmap\nscreen", "wait 3\n/group accept\nwait 1\nmoveto 5 0 8\ndie\nwait 4");
-        Assert.Contains("pin Bo's grave (5, 8)", ann);
     }
 
     [Fact]

@@ -2,11 +2,11 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static HostRun;
 
 // Jobs 1–5 and 28, through the host as a player starts and quits the game.
 public class StartTests
 {
-    const string Cfg = "zalvabex.grouphud.cfg";
 
     [Fact]
     public void Job1_LoadWritesTheSettingsFile()

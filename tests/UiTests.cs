@@ -1,21 +1,16 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 using Xunit;
+using static HostRun;
 
 // The panel, the cards and the group menu as a player sees them on `screen`: jobs 8–11, 18, 19, 23,
 // 25 and 26. Clicks go where `screen` and the hover hints show the controls at 1920x1080.
 public class UiTests
 {
-    internal const string Cfg = "zalvabex.grouphud.cfg";
-
     internal static string Settings(string lines) { return lines + "\n[State]\nConfigVersion = 28\n"; }
 
     // The screens in the output (each ends with an empty line), as their indented lines.
@@ -25,7 +20,7 @@ public class UiTests
         string cur = "";
         foreach (string l in output.Replace("\r", "").Split('\n').SkipLast(1))
         {
-            if (Regex.IsMatch(l, @"^  (\[|tooltip |head |map centre |pin )")) cur += l + "\n";
+            if (l.StartsWith("  ")) cur += l + "\n";
             else if (l.Length == 0) { screens.Add(cur); cur = ""; }
         }
         return screens;
@@ -59,27 +54,12 @@ public class UiTests
     // who accepts; Ann eats, rests and is hit. Run once for the tests that need a group.
     internal static readonly Lazy<(string Ann, string Bo)> Group = new Lazy<(string, string)>(() =>
     {
-        using var a = new HostRun();
-        using var b = new HostRun();
-        a.Write(Cfg, Settings("[01 - General]\nShowSelf = true\n[State]\nPanelView = 0\nHiddenCards = Bo"));
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        string address = "127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        using Process ann = HostRun.Start("Ann", a.Config, "--server", address);
-        string first = ann.StandardOutput.ReadLine();
-        while (first != null && !first.StartsWith("[net] server on")) first = ann.StandardOutput.ReadLine();
-        Task<string> annOut = ann.StandardOutput.ReadToEndAsync();
-        b.Write(Cfg, Settings("[06 - PopUps]\nAutoShow = Hide"));
-        using Process bo = HostRun.Start("Bo", b.Config, "--connect", address);
-        Task<string> boOut = bo.StandardOutput.ReadToEndAsync();
-        ann.StandardInput.Write("wait 2\n/group invite Bo\neat CookedMeat\neffect Rested 100\nwait 4\nscreen\ndamage 10\nwait 1\nscreen\nwait 2\nquit\n");
-        // Bo's script starts about half a second after Ann's: his screens come before and after the hit.
-        bo.StandardInput.Write("wait 3\n/group accept\nwait 1.5\nscreen\nwait 2.5\nscreen\nwait 1.5\nquit\n");
-        ann.StandardInput.Close();
-        bo.StandardInput.Close();
-        Assert.True(ann.WaitForExit(60000) && bo.WaitForExit(60000));
-        return (annOut.Result, boOut.Result);
+        // Bo's screens come before and after Ann's hit.
+        string[] o = Play(
+            ("Ann", "wait 2\n/group invite Bo\neat CookedMeat\neffect Rested 100\nwait 4\nscreen\ndamage 10\nwait 1\nscreen\nwait 2",
+                Settings("[01 - General]\nShowSelf = true\n[State]\nPanelView = 0\nHiddenCards = Bo")),
+            ("Bo", "wait 3\n/group accept\nwait 1.5\nscreen\nwait 2.5\nscreen\nwait 1.5", Settings("[06 - PopUps]\nAutoShow = Hide")));
+        return (o[0], o[1]);
     });
 
     [Fact]
@@ -205,7 +185,7 @@ public class UiTests
         // The chest (610–1310, 480–830) opens over the menu.
         h.Write(Cfg, Settings("[09 - Windows]\nChestOverlap = " + overlap + "\n[State]\nMenuX = 700\nMenuY = 600"));
         string screen = Screens(h.Run("chest\nwait 1\nscreen"))[0];
-        if (overlap == "ChestOnTop") Assert.Equal("", screen);
+        if (overlap == "ChestOnTop") Assert.DoesNotContain("  [", screen);   // no text drawn
         else Assert.True(At(screen, "Group").X > 1310f, screen);
     }
 }
@@ -217,7 +197,7 @@ public class RuleTests
     public void CardHeightIsTheSameMeasuredAndDrawn()
     {
         using var h = new HostRun();
-        h.Write(UiTests.Cfg, UiTests.Settings("[State]\nPanelView = 0"));
+        h.Write(Cfg, UiTests.Settings("[State]\nPanelView = 0"));
         string screen = UiTests.Screens(h.Run("/group demo 3\nwait 1\nscreen"))[0];
         // From a card's last drawn line (a bar) to the next card's name: the same for cards of
         // different content, so each card ends where its measured height says.
@@ -234,7 +214,7 @@ public class RuleTests
     {
         using var h = new HostRun();
         // Entries as typed by hand: a shown name and a token.
-        h.Write(UiTests.Cfg, UiTests.Settings("[07 - Content]\nHiddenEffects = Rested; $se_campfire"));
+        h.Write(Cfg, UiTests.Settings("[07 - Content]\nHiddenEffects = Rested; $se_campfire"));
         List<string> s = UiTests.Screens(h.Run("/group demo 1\nwait 1\nscreen\ninventory\nwait 1\nscreen"));
         foreach (string screen in s)
             Assert.True(!UiTests.Shows(UiTests.Card(screen, "Astrid"), "Rested") && !UiTests.Shows(UiTests.Card(screen, "Astrid"), "Campfire"), screen);
@@ -249,7 +229,7 @@ public class RuleTests
     {
         using var h = new HostRun();
         // Separate cards; the level button of the first card (Astrid) at 1499,381 steps only her card.
-        h.Write(UiTests.Cfg, UiTests.Settings("[09 - Windows]\nLockWindows = false\n[State]\nPanelView = 0\nPanelLinked = false\n"
+        h.Write(Cfg, UiTests.Settings("[09 - Windows]\nLockWindows = false\n[State]\nPanelView = 0\nPanelLinked = false\n"
             + "CardPositions = Astrid=1318,359;Bjorn=1318,554.75"));
         List<string> s = UiTests.Screens(h.Run("/group demo 2\ninventory\nwait 1\nclick 1499 381\nwait 0.3\nscreen\nclick 1499 381\nwait 0.3\nscreen\n"
             + "click 1499 381\nwait 0.3\nscreen\nclick 1499 381\nwait 0.3\nscreen"));
