@@ -204,7 +204,7 @@ namespace GroupHUD
         private static long Own { get { return ZDOMan.GetSessionID(); } }
 
         // Server-authoritative settings: clients apply the server's broadcast at runtime.
-        private int MaxSize { get { return Mathf.Clamp(serverSynced ? syncedMaxSize : maxGroupSize.Value, 2, EffectNameFontSize); } }
+        private int MaxSize { get { return Mathf.Clamp(serverSynced ? syncedMaxSize : maxGroupSize.Value, 2, 20); } }
         private bool NoFriendlyFire { get { return serverSynced ? syncedNoFriendlyFire : noFriendlyFire.Value; } }
         private bool ShowOnMap { get { return serverSynced ? syncedShowOnMap : showOnMap.Value; } }
 
@@ -310,7 +310,7 @@ namespace GroupHUD
             if (!ZNet.instance.IsServer()) return;
             if (Time.time < nextConfigBroadcast) return;
             nextConfigBroadcast = Time.time + 5f;
-            string cfg = Mathf.Clamp(maxGroupSize.Value, 2, EffectNameFontSize).ToString(CultureInfo.InvariantCulture) + "|"
+            string cfg = Mathf.Clamp(maxGroupSize.Value, 2, 20).ToString(CultureInfo.InvariantCulture) + "|"
                 + (noFriendlyFire.Value ? "1" : "0") + "|" + (showOnMap.Value ? "1" : "0");
             ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, ConfigRpcName, cfg);
         }
@@ -346,7 +346,7 @@ namespace GroupHUD
             string[] f = (msg ?? "").Split('|');
             if (f.Length < 3 || !int.TryParse(f[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int size)) return;
             bool firstApply = !serverSynced;
-            syncedMaxSize = Mathf.Clamp(size, 2, EffectNameFontSize);
+            syncedMaxSize = Mathf.Clamp(size, 2, 20);
             syncedNoFriendlyFire = f[1] == "1";
             syncedShowOnMap = f[2] == "1";
             serverSynced = true;

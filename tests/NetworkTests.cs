@@ -147,10 +147,10 @@ public class NetworkTests
     public void Job20_ServerSettingsReachTheClient()
     {
         string[] o = Play(
-            ("Ann", "wait 2\n/group accept\nwait 8", "[04 - Group]\nMaxGroupSize = 3\nNoFriendlyFire = false\nShowOnMap = false\n" + Chat),
+            ("Ann", "wait 2\n/group accept\nwait 8", "[04 - Group]\nMaxGroupSize = 12\nNoFriendlyFire = false\nShowOnMap = false\n" + Chat),
             ("Bo", "wait 1\n/group invite Ann\nwait 6\n/group list\nhit Ann 10\nwait 1.5\nmap\nscreen", Chat));
-        Assert.Contains("Server settings applied: MaxGroupSize=3, NoFriendlyFire=False, ShowOnMap=False", o[1]);
-        Assert.Contains("[chat] Group (2/3):", o[1]);
+        Assert.Contains("Server settings applied: MaxGroupSize=12, NoFriendlyFire=False, ShowOnMap=False", o[1]);
+        Assert.Contains("[chat] Group (2/12):", o[1]);
         Assert.Contains("] 15 / 25", o[1]);          // Bo's own NoFriendlyFire = true gave way to the server's
         Assert.DoesNotContain("  pin Ann", o[1]);
         Assert.DoesNotContain("Server settings applied", o[0]);
