@@ -675,7 +675,7 @@ namespace GroupHUD
             }
             // The item list is rebuilt each repaint and may have shrunk, so the index is checked
             // again before use.
-            if (navIndex >= navItems.Count || (TabMode && navItems[navIndex].Win != navStop)) navIndex = FirstItemOf(navStop);
+            if (navIndex < 0 || navIndex >= navItems.Count || (TabMode && navItems[navIndex].Win != navStop)) navIndex = FirstItemOf(navStop);
             if (navIndex < 0) return;
             if (navQuiet) { if (PadDown("JoyDPadUp") || PadDown("JoyDPadDown") || PadDown("JoyDPadLeft") || PadDown("JoyDPadRight") || PadDown("JoyButtonA")) navQuiet = false; }
             if (PadDown("JoyDPadUp")) NavMove(0f, -1f);
