@@ -286,7 +286,7 @@ namespace GroupHUD
                 return;
             }
             // navIndex can be stale after the item list shrank or the stop changed.
-            if (navIndex >= navItems.Count || (TabMode && navItems[navIndex].Win != navStop))
+            if (navIndex < 0 || navIndex >= navItems.Count || (TabMode && navItems[navIndex].Win != navStop))
                 navIndex = FirstItemOf(navStop);
             // -1 means the current stop has no items.
             if (navIndex < 0) return;

@@ -39,6 +39,10 @@ public class PatchTests
         // B and Y belong to the move: the inventory stayed open.
         Assert.DoesNotContain("inventory closed", output);
         Assert.True(float.Parse(Setting(h, "MenuX"), System.Globalization.CultureInfo.InvariantCulture) > 1200f);
+        // LB to the cards, D-pad down; the cards go while selected: the next frames find no item.
+        string gone = h.Run("/group demo 1\nwait 1\npad JoyInventory\nwait 1\npad JoyTabLeft\nwait 0.3\npad JoyDPadDown\nwait 0.3\n/group demo off\nwait 0.5");
+        Assert.Contains("Demo off.", gone);
+        Assert.DoesNotContain("Exception", gone);
     }
 
     [Theory]
