@@ -570,15 +570,15 @@ namespace GroupHUD
             return (total / 60) + ":" + (total % 60).ToString("00");
         }
 
-        // Food time: from InviteTimeout seconds on, rounded up in InviteTimeout
-        // units with "m"; below that, whole seconds with "s".
+        // Food time: from 60 seconds on, rounded up in whole minutes
+        // with "m"; below that, whole seconds with "s".
         private static string FormatFoodTime(float seconds)
         {
-            // With InviteTimeout as the unit, 90 seconds and a unit of 60 show as "2m"; below the
-            // unit, whole seconds rounded up.
-            if (seconds >= InviteTimeout)
+            // With a minute as the unit, 90 seconds show as "2m"; below a minute,
+            // whole seconds rounded up.
+            if (seconds >= 60f)
             {
-                return Mathf.CeilToInt(seconds / InviteTimeout) + "m";
+                return Mathf.CeilToInt(seconds / 60f) + "m";
             }
             return Mathf.CeilToInt(Mathf.Max(0f, seconds)) + "s";
         }
@@ -666,8 +666,8 @@ namespace GroupHUD
                         {
                             // Each pixel is sampled at a 3x3 grid of sub-points, and alpha is the
                             // share of hits, so 5 of 9 hits gives alpha 0.56 on the edge.
-                            float u = (px + (sx + 0.5f) / 3f) / GripHitSize - 0.5f;
-                            float v = (py + (sy + 0.5f) / 3f) / GripHitSize - 0.5f;
+                            float u = (px + (sx + 0.5f) / 3f) / size - 0.5f;
+                            float v = (py + (sy + 0.5f) / 3f) / size - 0.5f;
                             float x = u * cos - v * sin;     // counter-rotate into pointing-up space
                             float y = u * sin + v * cos + 0.5f; // 0 = tail, 1 = tip
                             float halfWidth = 0.42f * (1f - y);
