@@ -512,8 +512,8 @@ namespace GroupHUD
         private static string FormatFoodTime(float seconds)
         {
             // Below the threshold: whole seconds rounded up, negatives as "0s".
-            return seconds >= InviteTimeout
-                ? (Mathf.CeilToInt(seconds / InviteTimeout).ToString() + "m") : (Mathf.CeilToInt(Mathf.Max(0f, seconds)).ToString() + "s");
+            return seconds >= 60f
+                ? (Mathf.CeilToInt(seconds / 60f).ToString() + "m") : (Mathf.CeilToInt(Mathf.Max(0f, seconds)).ToString() + "s");
         }
         private static string BarText(float cur, float max)
         {
@@ -592,8 +592,8 @@ namespace GroupHUD
                         for (int sx = 0; sx < 3; sx++)
                         {
                             // subpixel coordinates relative to bitmap center, +-0.5
-                            float px2 = (x + (sx + 0.5f) / 3f) / GripHitSize - 0.5f;
-                            float py = (y + (sy + 0.5f) / 3f) / GripHitSize - 0.5f;
+                            float px2 = (x + (sx + 0.5f) / 3f) / 24f - 0.5f;
+                            float py = (y + (sy + 0.5f) / 3f) / 24f - 0.5f;
                             // back to the unrotated shape
                             float rx = px2 * cos - py * sin;
                             float ry = px2 * sin + py * cos + 0.5f;
