@@ -109,7 +109,7 @@ namespace GroupHUD
             // The floor of 0 keeps the clamp range valid when the menu is larger than the screen;
             // it then sits at 0.
             float maxX = Mathf.Max(0f, Screen.width / ms - w);
-            float maxY = Mathf.Max(0f, Screen.height / ms - Mathf.Max(GraveCheckRange, h));
+            float maxY = Mathf.Max(0f, Screen.height / ms - Mathf.Max(40f, h));
             return new Rect(Mathf.Clamp(menuX.Value / ms, 0f, maxX), Mathf.Clamp(menuY.Value / ms, 0f, maxY), w, h);
         }
 
@@ -344,7 +344,7 @@ namespace GroupHUD
         }
 
         private float MenuInDuration => Mathf.Clamp(menuSlideIn.Value, 0f, 1f);
-        private float MenuOutDuration => MenuInDuration * MinFitScale;
+        private float MenuOutDuration => MenuInDuration * 0.55f;
         private bool MenuClosing => !menuTarget && menuProgress > 0f;   // heading off-screen
         private bool MenuOnScreen => menuProgress > 0f;   // anything of the menu is visible
 

@@ -152,7 +152,7 @@ namespace GroupHUD
           for (int i = 0; i < members.Count; i++)
           {
             var player = members[i].Value;
-            if (!cardHeights.TryGetValue(player, out var h)) h = InviteTimeout;
+            if (!cardHeights.TryGetValue(player, out var h)) h = 60f;
             var pos = CardPosition(player, i, panelScale);
             // Max(0, …) keeps the clamp range valid when a card is larger than the screen; the
             // card then pins to 0.
@@ -408,7 +408,7 @@ namespace GroupHUD
         var k = inviteKey.Value;
         // Each frame the key is held or released, the deadline moves forward. The swallow ends
         // only once the key has been idle past it.
-        if (k.MainKey != KeyCode.None && (k.IsPressed() || k.IsUp())) inviteSwallowUntil = Time.unscaledTime + VanillaOpacity;
+        if (k.MainKey != KeyCode.None && (k.IsPressed() || k.IsUp())) inviteSwallowUntil = Time.unscaledTime + 0.3f;
         if (Time.unscaledTime < inviteSwallowUntil) return true;
         inviteSwallowUntil = -1f;
       }
@@ -600,7 +600,7 @@ namespace GroupHUD
       var cam = Camera.main;
       if (cam == null) return null;
       // Nearest hits first: a player directly under the crosshair within 10 m
-      var hits = Physics.RaycastAll(cam.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f)), InviteTimeout, -1, QueryTriggerInteraction.Ignore);
+      var hits = Physics.RaycastAll(cam.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f)), 60f, -1, QueryTriggerInteraction.Ignore);
       // RaycastAll returns hits in no particular order, so they are sorted nearest first.
       Array.Sort(hits, (p, q) => p.distance.CompareTo(q.distance));
       foreach (var h in hits)
@@ -697,7 +697,7 @@ namespace GroupHUD
       EnsureStyles();
       if (lookHintStyle == null)
       {
-        lookHintStyle = new GUIStyle(nameStyle) { fontSize = UiTexSize, alignment = TextAnchor.UpperLeft, richText = true, wordWrap = false };
+        lookHintStyle = new GUIStyle(nameStyle) { fontSize = 16, alignment = TextAnchor.UpperLeft, richText = true, wordWrap = false };
         lookHintStyle.normal.textColor = Color.white;
         lookHintShadow = new GUIStyle(lookHintStyle);
         lookHintShadow.normal.textColor = new Color(0f, 0f, 0f, 0.9f);
@@ -712,7 +712,7 @@ namespace GroupHUD
       // The hint scales with screen height relative to 1080, but never below half size.
       float u = Mathf.Max(0.5f, Screen.height / 1080f);
       GUI.matrix = Matrix4x4.Scale(new Vector3(u, u, 1f));
-      Rect r = new Rect(Screen.width / u / 2f + CrownSize, Screen.height / u / 2f - LookInviteRange, 400f, 44f);
+      Rect r = new Rect(Screen.width / u / 2f + 18f, Screen.height / u / 2f - 10f, 400f, 44f);
       GUI.Label(new Rect(r.x + 1f, r.y + 1f, r.width, r.height), plain, lookHintShadow);
       GUI.Label(r, text, lookHintStyle);
       GUI.matrix = old;

@@ -21,7 +21,7 @@ public partial class GroupHUDPlugin : BaseUnityPlugin {
             return;
         }
         EnsureStyles();
-        mapCloseStyle ??= new GUIStyle(collapseButtonStyle) { fontSize = UiTexSize };
+        mapCloseStyle ??= new GUIStyle(collapseButtonStyle) { fontSize = 16 };
         // scale with the screen height rather than the game's own UI scale
         float gs = Mathf.Max(0.5f, Screen.height / 1080f);
         bool huge = LargeMapScreenRect(out Rect mapRect);
@@ -29,8 +29,8 @@ public partial class GroupHUDPlugin : BaseUnityPlugin {
         GUI.matrix = Matrix4x4.Scale(new Vector3(gs, gs, 1f));
         // Without a known map rect, the button sits a fixed inset from the screen's top-right
         // corner.
-        float mx = huge ? mapRect.xMax / gs : Screen.width / gs - GraveCheckRange;
-        float my = huge ? mapRect.y / gs : GraveCheckRange;
+        float mx = huge ? mapRect.xMax / gs : Screen.width / gs - 40f;
+        float my = huge ? mapRect.y / gs : 40f;
         const float bs = 28f;
         Rect r = new(mx - bs - 10f, my + 10f + 52f, bs, bs);
         DrawCard(r, 0.75f);
@@ -39,10 +39,10 @@ public partial class GroupHUDPlugin : BaseUnityPlugin {
         // The tooltip is drawn only in the Repaint pass while the cursor is over the button.
         if (r.Contains(Event.current.mousePosition) && Event.current.type == EventType.Repaint) {
             string tip = ClickOnly(Tr("close the map", "Karte schließen"), null);
-            float tw = Mathf.Ceil(distanceStyle.CalcSize(new GUIContent(tip)).x) + GripSize;
+            float tw = Mathf.Ceil(distanceStyle.CalcSize(new GUIContent(tip)).x) + 12f;
             Rect tr = new(r.xMax - tw, r.yMax + 6f, tw, 20f);
             DrawCard(tr, 0.9f);
-            GUI.Label(new Rect(tr.x + 6f, tr.y, tw - GripSize, 20f), tip, distanceStyle);
+            GUI.Label(new Rect(tr.x + 6f, tr.y, tw - 12f, 20f), tip, distanceStyle);
         }
         // The matrix must be restored, or later GUI code would inherit the scale.
         GUI.matrix = prev;
@@ -135,7 +135,7 @@ public partial class GroupHUDPlugin : BaseUnityPlugin {
             alertShadowStyle = new GUIStyle(alertStyle);
             alertShadowStyle.normal.textColor = new Color(0f, 0f, 0f, 0.9f);
             alertSubStyle = new GUIStyle(alertStyle) { fontSize = 12 };
-            alertSubStyle.normal.textColor = new Color(0.92f, 0.88f, InviteDeclineHold, 1f);
+            alertSubStyle.normal.textColor = new Color(0.92f, 0.88f, 0.8f, 1f);
             alertSubShadowStyle = new GUIStyle(alertSubStyle);
             alertSubShadowStyle.normal.textColor = new Color(0f, 0f, 0f, 0.9f);
         }
@@ -160,7 +160,7 @@ public partial class GroupHUDPlugin : BaseUnityPlugin {
             if (two) w = Mathf.Max(w, alertSubStyle.CalcSize(new GUIContent(a.Sub)).x);
             // the inventory look uses wider padding around the text
             bool solid = InventoryLookActive();
-            float box = solid ? ReadySeconds : GripHitSize;
+            float box = solid ? 30f : 24f;
             float bpad = solid ? 8f : padY;
             float bw = w + 2f * box;
             float bh = (two ? lineH + 18f : lineH) + 2f * bpad;
@@ -210,7 +210,7 @@ public partial class GroupHUDPlugin : BaseUnityPlugin {
             // Each box is centred within the widest box in the stack.
             Rect local = new((areaW - entry.Value.width) / 2f, entry.Value.y, entry.Value.width, entry.Value.height);
             // PingPong at double speed completes one rise and fall per second.
-            float pulse = a.Pulse ? InviteDeclineHold + 0.2f * Mathf.PingPong(Time.time * 2f, 1f) : 1f;
+            float pulse = a.Pulse ? 0.8f + 0.2f * Mathf.PingPong(Time.time * 2f, 1f) : 1f;
             // fade out over the last half second
             float alpha = (Mathf.Clamp01((a.Until - Time.time) / 0.5f) * pulse);
             GUI.color = Fd(new Color(1f, 1f, 1f, alpha));
@@ -227,7 +227,7 @@ public partial class GroupHUDPlugin : BaseUnityPlugin {
             // center the (one- or two-line) text block in its box
             float textBlock = two ? 44f : 26f;
             float textY = local.y + (local.height - textBlock) / 2f;
-            Rect first = new(local.x, textY, local.width, two ? GripHitSize : 26f);
+            Rect first = new(local.x, textY, local.width, two ? 24f : 26f);
             GUI.Label(new Rect(first.x + 1f, first.y + 1f, first.width, first.height), a.Text, alertShadowStyle);
             GUI.Label(first, a.Text, alertStyle);
             if (two) {
@@ -445,7 +445,7 @@ public partial class GroupHUDPlugin : BaseUnityPlugin {
         menuColB = Mathf.Clamp(Mathf.Ceil(columnB) + 4f, 130f, 230f);
     }
 
-    private float MenuSidePad => 6f + Mathf.Clamp(menuSidePadding.Value, 0f, GraveCheckRange);
+    private float MenuSidePad => 6f + Mathf.Clamp(menuSidePadding.Value, 0f, 40f);
 
     private void ToggleLock() {
         lockWindows.Value = !lockWindows.Value;

@@ -65,7 +65,7 @@ namespace GroupHUD
             {
                 // Acceleration ramps from 0 at the dead-zone edge up to 1, and is squared on the
                 // next line for finer control near the centre.
-                float accel = Mathf.Clamp01((mag - 0.2f) / InviteDeclineHold);
+                float accel = Mathf.Clamp01((mag - 0.2f) / 0.8f);
                 // Dividing by mag keeps only the direction, so the speed comes from accel alone
                 // and not from the raw deflection.
                 padDelta += (stick / mag) * (accel * accel * PadMoveSpeed * dt);
@@ -81,7 +81,7 @@ namespace GroupHUD
             if (PadHeld("JoyDPadDown")) dir.y += 1f;
             if (dir != Vector2.zero)
             {
-                if (press) { padDelta += dir; padDpadNext = Time.unscaledTime + VanillaOpacity; }
+                if (press) { padDelta += dir; padDpadNext = Time.unscaledTime + 0.3f; }
                 else if (Time.unscaledTime >= padDpadNext)
                 {
                     // Time held past the repeat delay sets the speed, rising from 200 to 1000
@@ -152,10 +152,10 @@ namespace GroupHUD
             GUI.matrix = Matrix4x4.Scale(new Vector3(ms, ms, 1f));
             // Width in scaled units, so the hint is centred on the real screen.
             float sw = Screen.width / ms;
-            float hw = Mathf.Ceil(keyHintStyle.CalcSize(new GUIContent(plain)).x) + GripHitSize;
+            float hw = Mathf.Ceil(keyHintStyle.CalcSize(new GUIContent(plain)).x) + 24f;
             Rect hintR = new Rect((sw - hw) / 2f, Screen.height / ms - 48.4f, hw, 22f);
-            GUI.color = new Color(0f, 0f, 0f, MinFitScale);
-            GUI.DrawTexture(new Rect(hintR.x - 6f, hintR.y - 3f, hintR.width + GripSize, hintR.height + 6f), Texture2D.whiteTexture);
+            GUI.color = new Color(0f, 0f, 0f, 0.55f);
+            GUI.DrawTexture(new Rect(hintR.x - 6f, hintR.y - 3f, hintR.width + 12f, hintR.height + 6f), Texture2D.whiteTexture);
             GUI.color = Color.white;
             GUI.Label(new Rect(hintR.x + 1f, hintR.y + 1f, hintR.width, hintR.height), plain, keyHintShadow);
             GUI.Label(hintR, txt, keyHintStyle);

@@ -860,9 +860,9 @@ namespace GroupHUD
 
         private float SmallButtonWidth(string text)
         {
-            // The width is never less than GraveCheckRange and otherwise is the text width rounded
+            // The width is never less than 40 px and otherwise is the text width rounded
             // up plus 16 px.
-            return Mathf.Max(GraveCheckRange, Mathf.Ceil(menuButtonStyle!.CalcSize(new GUIContent(text)).x) + 16f);
+            return Mathf.Max(40f, Mathf.Ceil(menuButtonStyle!.CalcSize(new GUIContent(text)).x) + 16f);
         }
 
         private string MembersSummary()
@@ -875,7 +875,7 @@ namespace GroupHUD
         /// <summary>
         /// Title with balanced break: only if the text is wider than the panel does it
         /// split into exactly two lines whose longer half is as short as possible
-        /// (height 2×CrownSize).
+        /// (height 2×18).
         /// </summary>
         private float BalancedLabel(float x, float y, float w, string text, GUIStyle style)
         {
@@ -899,7 +899,7 @@ namespace GroupHUD
                     best = k;
                 }
             }
-            float lh = CrownSize;
+            float lh = 18f;
             MenuLabel(new Rect(x, y, w, lh), string.Join(" ", words, 0, best), style);
             MenuLabel(new Rect(x, y + lh, w, lh), string.Join(" ", words, best, words.Length - best), style);
             // The return value is the height used, so callers can advance y by it.

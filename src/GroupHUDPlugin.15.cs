@@ -53,7 +53,7 @@ namespace GroupHUD
 
             long own = Own;
             float clockLeftEdge = 20f;
-            float rightEdge = width - GraveCheckRange;
+            float rightEdge = width - 40f;
             const float titleH = 26f;
             const float rightGroup = 86f;
             float titleMaxCenter = clockLeftEdge + rightEdge - rightGroup;
@@ -140,9 +140,9 @@ namespace GroupHUD
             float contentTop = y;
             float capTotal = menuCollapsed.Value ? 0f : MenuHeightEntry.Value;
             // The height left for scrolled content. For example, a cap of 400, contentTop 60,
-            // leaveArea 31 and sepAreaH 6 leave 303. It never drops below GraveCheckRange, and it
+            // leaveArea 31 and sepAreaH 6 leave 303. It never drops below 40, and it
             // is 0 when collapsed or uncapped, so no scrolling happens.
-            float capArea = capTotal > 0f ? Mathf.Max(GraveCheckRange, capTotal - contentTop - leaveArea - sepAreaH) : 0f;
+            float capArea = capTotal > 0f ? Mathf.Max(40f, capTotal - contentTop - leaveArea - sepAreaH) : 0f;
             // This uses the content height measured on the previous pass (stored below), so the
             // scroll decision lags one frame after the content changes. The 0.5 margin stops float
             // rounding from adding a scroll bar when the content fits exactly.
@@ -567,7 +567,7 @@ namespace GroupHUD
             // move or raw drag, it is not pushed beside windows, so it stays under the pointer.
             bool moving = padMoveKey == "panel" || (manualMoving || dragRawKey != null) && (manualKey == "panel" || dragRawKey == "panel");
             float left = Mathf.Clamp(panelX.Value, 0f, Mathf.Max(0f, Screen.width - screenW));
-            float top = Mathf.Clamp(panelY.Value, 0f, Mathf.Max(0f, Screen.height - InviteTimeout));
+            float top = Mathf.Clamp(panelY.Value, 0f, Mathf.Max(0f, Screen.height - 60f));
             if (!moving)
             {
                 // Three passes let the panel settle after being pushed from one window onto
@@ -577,7 +577,7 @@ namespace GroupHUD
                 {
                     foreach (Rect win in windows)
                     {
-                        if (left < win.xMax && left + screenW > win.x && top < win.yMax && top + InviteTimeout > win.y)
+                        if (left < win.xMax && left + screenW > win.x && top < win.yMax && top + 60f > win.y)
                         {
                             if (win.xMax + 8f + screenW <= Screen.width) left = win.xMax + 8f;
                             else if (win.x - 8f - screenW >= 0f) left = win.x - 8f - screenW;
@@ -592,11 +592,11 @@ namespace GroupHUD
             {
                 if (left < b.xMax && left + screenW > b.x)
                 {
-                    if (b.center.y <= top + ReadySeconds) minTop = Mathf.Max(minTop, b.yMax + 6f);
+                    if (b.center.y <= top + 30f) minTop = Mathf.Max(minTop, b.yMax + 6f);
                     else maxBottom = Mathf.Min(maxBottom, b.y - 6f);
                 }
             }
-            if (maxBottom - minTop < InviteTimeout) minTop = Mathf.Max(4f, maxBottom - InviteTimeout);
+            if (maxBottom - minTop < 60f) minTop = Mathf.Max(4f, maxBottom - 60f);
             float maxColH = (maxBottom - minTop) / baseScale;
             float rightLimit = Screen.width - 4f;
             // A blocker right of the panel's centre that overlaps its vertical band limits how far

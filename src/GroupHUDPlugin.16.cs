@@ -73,9 +73,9 @@ namespace GroupHUD
             // Content height is never under 20, so an empty panel still has a window to grab.
             panelContentHeight = Mathf.Max(20f, planned ? planH : horizontal ? totalH : totalW);
             // A configured height can never shrink the panel below the tallest card, or below
-            // InviteTimeout if that is larger. The minimum also never exceeds the content itself.
+            // 60 px if that is larger. The minimum also never exceeds the content itself.
             panelMinHeight = Mathf.Min(panelContentHeight,
-                Mathf.Max(InviteTimeout, totalH));
+                Mathf.Max(60f, totalH));
             float configured = PanelHeightEntry.Value;
             // A configured height of 0 or less means "grow with the content". A planned layout
             // always uses its full planned height.
@@ -267,7 +267,7 @@ namespace GroupHUD
                 GUI.color = Fd(new Color(0f, 0f, 0f, 0.35f));
                 GUI.DrawTexture(track, Texture2D.whiteTexture);
                 GUI.color = Fd(state.Dragging || hit.Contains(e.mousePosition) ? HoverYellow
-                    : new Color(Gold.r, Gold.g, Gold.b, InviteDeclineHold));
+                    : new Color(Gold.r, Gold.g, Gold.b, 0.8f));
                 GUI.DrawTexture(thumb, Texture2D.whiteTexture);
                 GUI.color = Fd(Color.white);
             }
@@ -337,7 +337,7 @@ namespace GroupHUD
             string[] lines = text.Split('\n');
             float width = 0f;
             foreach (string line in lines) width = Mathf.Max(width, distanceStyle.CalcSize(new GUIContent(line)).x);
-            width = Mathf.Ceil(width) + GripSize;
+            width = Mathf.Ceil(width) + 12f;
             float height = 4f + lines.Length * 16f;
             // The hint's right edge is aligned to the anchor and clamped onto the screen, in
             // scaled units.
@@ -351,7 +351,7 @@ namespace GroupHUD
             {
                 DrawCard(new Rect(0f, 0f, width, height), 0.9f);
                 for (int i = 0; i < lines.Length; i++)
-                    GUI.Label(new Rect(6f, 2f + i * 16f, width - GripSize, 16f), lines[i], distanceStyle);
+                    GUI.Label(new Rect(6f, 2f + i * 16f, width - 12f, 16f), lines[i], distanceStyle);
             }, GUIContent.none, GUIStyle.none);
             if (otherUiOnTop) GUI.BringWindowToBack(HintWindowId); else GUI.BringWindowToFront(HintWindowId);
         }
@@ -507,7 +507,7 @@ namespace GroupHUD
             // pointer leaves it.
             if (nearRight || nearBottom || (state.Active && (!state.AxisX || !state.AxisY)))
             {
-                GUI.color = Fd(new Color(HoverYellow.r, HoverYellow.g, HoverYellow.b, InviteDeclineHold));
+                GUI.color = Fd(new Color(HoverYellow.r, HoverYellow.g, HoverYellow.b, 0.8f));
                 if (nearRight || (state.Active && state.AxisX && !state.AxisY))
                     GUI.DrawTexture(new Rect(curWinRect.width - 2f, 6f, 2f, curWinRect.height - GripSize),
                         Texture2D.whiteTexture);

@@ -532,8 +532,8 @@ namespace GroupHUD
             }
             else
             {
-                GUI.DrawTexture(new Rect(cx - 6f * s, cy - 5f * s, GripSize * s, 4f * s), Texture2D.whiteTexture);
-                GUI.DrawTexture(new Rect(cx - 6f * s, cy + 1f * s, GripSize * s, 4f * s), Texture2D.whiteTexture);
+                GUI.DrawTexture(new Rect(cx - 6f * s, cy - 5f * s, 12f * s, 4f * s), Texture2D.whiteTexture);
+                GUI.DrawTexture(new Rect(cx - 6f * s, cy + 1f * s, 12f * s, 4f * s), Texture2D.whiteTexture);
             }
             GUI.color = old;
         }

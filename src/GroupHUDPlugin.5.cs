@@ -398,7 +398,7 @@ namespace GroupHUD
                 Offset = offset,
                 Label = label,
                 Created = Time.time,
-                Until = Time.time + Mathf.Clamp(pingSeconds.Value, 2f, InviteTimeout)
+                Until = Time.time + Mathf.Clamp(pingSeconds.Value, 2f, 60f)
             };
             // "0|0" in the message marks a static ping.
             if (uUser != 0L || uId != 0u)

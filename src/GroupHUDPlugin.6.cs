@@ -94,7 +94,7 @@ namespace GroupHUD
                     float angle = Mathf.Atan2(d.x, d.y) * Mathf.Rad2Deg;
 
                     Vector2 dir = d.normalized;
-                    float hw = vw / 2f - 50f, hh = vh / 2f - InviteTimeout;    // a bit safe INSIDE the edge
+                    float hw = vw / 2f - 50f, hh = vh / 2f - 60f;    // a bit safe INSIDE the edge
                     // k stretches the unit direction until it meets the nearer of the two inset
                     // edges. For example, dir (1,0) lands at hw, 50 units inside the right edge.
                     // The 0.0001 floor avoids dividing by zero for straight horizontal or vertical
@@ -274,7 +274,7 @@ namespace GroupHUD
                     // foods, member 1 gets 3, 4 and 0.
                     DemoFood src = demoFoods[(i * 3 + k) % demoFoods.Count];
                     float left = foodRunsOut
-                        ? Mathf.Max(5f, 55f + 20f * k - (Mathf.Repeat(t, InviteTimeout) - 30f) * 1.6f)
+                        ? Mathf.Max(5f, 55f + 20f * k - (Mathf.Repeat(t, 60f) - 30f) * 1.6f)
                         : src.Burn * (0.95f - 0.25f * k) - Mathf.Repeat(t * 3f + 200f * i, src.Burn * 0.5f);
                     v.Foods.Add(new FoodInfo
                     {
@@ -347,7 +347,7 @@ namespace GroupHUD
                     case 2: // comes and goes every 70 s, becomes OFFLINE (red X) during the hole
                         // At t = 0, ph is 50, so the demo starts while this member is rejoining.
                         float ph = Mathf.Repeat(t + 50f, 70f);
-                        if (ph < OfflineTimeout) { hf = Mathf.Lerp(0.6f, 0.05f, ph / OfflineTimeout); st = PlayerState.Fighting; } // fighting while fading away
+                        if (ph < 15f) { hf = Mathf.Lerp(0.6f, 0.05f, ph / 15f); st = PlayerState.Fighting; } // fighting while fading away
                         else if (ph < 25f) { hf = 0f; st = PlayerState.None; }      // gone (away)
                         else { hf = Mathf.Lerp(0.4f, 1f, Mathf.Clamp01((ph - 25f) / 30f)); st = PlayerState.None; } // rejoins
                         break;

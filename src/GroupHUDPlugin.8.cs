@@ -18,7 +18,7 @@ namespace GroupHUD
                 bool inPlaceMode = PlayerFlag(p, "InPlaceMode");
                 string skill = WeaponSkill(p);
                 float combatTimeout = instance != null ? instance.combatStateSeconds.Value : 8f;
-                float afkTimeout = instance != null ? instance.afkMinutes.Value * InviteTimeout : 180f;
+                float afkTimeout = instance != null ? instance.afkMinutes.Value * 60f : 180f;
                 // Checks run in priority order and the first match wins, so sleeping and bed
                 // outrank combat, combat outranks helm and riding, and so on down to emote; moving
                 // a check changes which state is shown when several apply.
@@ -288,7 +288,7 @@ namespace GroupHUD
             nameLowStyle = new GUIStyle(nameStyle);
             nameLowStyle.normal.textColor = LowHealthRed;
             nameDeadStyle = new GUIStyle(nameStyle);
-            nameDeadStyle.normal.textColor = new Color(MinFitScale, MinFitScale, MinFitScale);
+            nameDeadStyle.normal.textColor = new Color(0.55f, 0.55f, 0.55f);
             rightStyle = new GUIStyle(textStyle) { alignment = TextAnchor.MiddleRight };
             // smaller, grey: secondary info next to the primary player data
             distanceStyle = new GUIStyle(textStyle)

@@ -240,8 +240,8 @@ namespace GroupHUD
             {
                 Canvas c = t.GetComponent<Canvas>();
                 if (c == null) c = t.AddComponent<Canvas>();
-                // The tooltip sits GroupChatMaxLength above GroupHUD's root canvas order.
-                int wanted = (backingRootCanvas != null ? backingRootCanvas.sortingOrder : 0) + GroupChatMaxLength;
+                // The tooltip sits 200 above GroupHUD's root canvas order.
+                int wanted = (backingRootCanvas != null ? backingRootCanvas.sortingOrder : 0) + 200;
                 if (!c.overrideSorting || c.sortingOrder != wanted) { c.overrideSorting = true; c.sortingOrder = wanted; }
             }
             catch { }
