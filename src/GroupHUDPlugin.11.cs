@@ -608,7 +608,7 @@ namespace GroupHUD
         if (h.collider == null) continue;
         var pl = h.collider.GetComponentInParent<Player>();
         if (pl == me) continue;
-        if (pl != null && Vector3.Distance(pl.transform.position, me.transform.position) <= 10f) return pl;
+        if (pl != null && Vector3.Distance(pl.transform.position, me.transform.position) <= LookInviteRange) return pl;
         // Only the nearest non-self hit is checked. Anything else, including a player beyond 10 m,
         // ends the ray test.
         break; // nearest blocker isn't a player in range
@@ -621,7 +621,7 @@ namespace GroupHUD
       {
         if (p == null || p == me) continue;
         var pos = p.transform.position;
-        if (Vector3.Distance(pos, me.transform.position) > 10f) continue;
+        if (Vector3.Distance(pos, me.transform.position) > LookInviteRange) continue;
         foreach (var height in lookNameHeights)
         {
           var vp = cam.WorldToViewportPoint(pos + Vector3.up * height);

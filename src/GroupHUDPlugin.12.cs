@@ -302,7 +302,7 @@ public partial class GroupHUDPlugin : BaseUnityPlugin {
             // The banner is raised on the first frame below the limit, then repeated at most every
             // 4 seconds while the member stays low.
             if (wasAlert && belowLimit && notifyLowHealth.Value
-                && (!warnedAlready || Time.time - lastRead >= 4f)) {
+                && (!warnedAlready || Time.time - lastRead >= LowHealthRepeat)) {
                 // The percentage is rounded up and never shown below 1. For example, 0.3% shows as
                 // 1%, and 12.1% shows as 13%.
                 ShowAlert(string.Format(T("{0} hat wenig Leben! ({1}%)", "{0} is low on health! ({1}%)"), member.Name,

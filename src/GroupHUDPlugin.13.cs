@@ -222,7 +222,7 @@ namespace GroupHUD
             {
                 // -2 and -3 are the stop ids of the 'P' and 'M' windows, matching StopOrder.
                 // Text-field groups are never remembered as a stop.
-                if (navFocus) liveStop = navStop == 'P' ? -2 : -3;
+                if (navFocus) liveStop = navStop == 'P' ? StopPanel : StopMenu;
                 else if (!IsFieldGroup(InventoryGui.instance.ActiveGroup))
                     liveStop = InventoryGui.instance.ActiveGroup;
             }
@@ -521,7 +521,7 @@ namespace GroupHUD
             invHidden = true; invClosing = true; closingTime = Time.unscaledTime;
             if (liveStop != int.MinValue) lastStop = liveStop;
             closingStop = lastStop;
-            closingFrameWin = closingStop == -3 ? 'M' : closingStop == -2 ? 'P' : '\0';
+            closingFrameWin = closingStop == StopMenu ? 'M' : closingStop == StopPanel ? 'P' : '\0';
         }
 
         // Switches the visible vanilla groups OFF, keeping all group objects alive.
@@ -656,10 +656,10 @@ namespace GroupHUD
             Array uiGroups = VanillaUiGroups();
             int count = uiGroups != null ? uiGroups.Length : 0;
             bool crafting = HasItems('P'), menu = HasItems('M');
-            if (crafting) order.Add(-2);
+            if (crafting) order.Add(StopPanel);
             if (count > 0 && ContainerOpen()) order.Add(0);
             if (count > 1) order.Add(1);
-            if (menu) order.Add(-3);
+            if (menu) order.Add(StopMenu);
             for (int i = 2; i < count; i++) if (!IsFieldGroup(i)) order.Add(i); // 0/1 handled above
             return order;
         }

@@ -62,9 +62,9 @@ namespace GroupHUD
         /// </summary>
         private void GoToStop(int stop, bool restoreSlot = false)
         {
-            if (stop == -2 || stop == -3)
+            if (stop == StopPanel || stop == StopMenu)
             {
-                char win = stop == -2 ? 'P' : 'M';
+                char win = stop == StopPanel ? 'P' : 'M';
                 // With nothing to select the call does nothing: no focus change, no sound, and
                 // lastStop keeps its old value.
                 if (!HasItems(win))
@@ -139,11 +139,11 @@ namespace GroupHUD
                 return;
             }
             // Wait until the targets exist; during this time inputs keep passing through.
-            if (lastStop == -2 && !HasItems('P'))
+            if (lastStop == StopPanel && !HasItems('P'))
             {
                 return;
             }
-            if (lastStop == -3 && !HasItems('M'))
+            if (lastStop == StopMenu && !HasItems('M'))
             {
                 return;
             }
@@ -173,11 +173,11 @@ namespace GroupHUD
 
         private string StopName(int stop)
         {
-            if (stop == -2)
+            if (stop == StopPanel)
             {
                 return "GroupHUD panel";
             }
-            if (stop == -3)
+            if (stop == StopMenu)
             {
                 return "group menu";
             }
@@ -191,7 +191,7 @@ namespace GroupHUD
             return $"{stop}={(content != null ? content.gameObject.name : "?")}";
         }
 
-        private int CurrentStop() => navFocus ? (navStop == 'P' ? -2 : -3)
+        private int CurrentStop() => navFocus ? (navStop == 'P' ? StopPanel : StopMenu)
             : (InventoryGui.instance != null ? InventoryGui.instance.ActiveGroup : 1);
 
         // ---- Border indication of the controller selection ----

@@ -613,7 +613,7 @@ namespace GroupHUD
                 else
                 {
                     if (state.AxisX)
-                        cardWidth.Value = Mathf.Round(Mathf.Clamp(state.StartCardW + dx / state.Cards, 230f, CardMaxWidth));
+                        cardWidth.Value = Mathf.Round(Mathf.Clamp(state.StartCardW + dx / state.Cards, CardMinWidth, CardMaxWidth));
                     if (state.Kind == ResizeKind.Panel && state.AxisY)
                     {
                         float height = state.StartH + dy;

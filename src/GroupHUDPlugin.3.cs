@@ -309,7 +309,7 @@ namespace GroupHUD
             if (ZNet.instance == null || ZRoutedRpc.instance == null) return;
             if (!ZNet.instance.IsServer()) return;
             if (Time.time < nextConfigBroadcast) return;
-            nextConfigBroadcast = Time.time + 5f;
+            nextConfigBroadcast = Time.time + ConfigBroadcastInterval;
             string cfg = Mathf.Clamp(maxGroupSize.Value, 2, 20).ToString(CultureInfo.InvariantCulture) + "|"
                 + (noFriendlyFire.Value ? "1" : "0") + "|" + (showOnMap.Value ? "1" : "0");
             ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, ConfigRpcName, cfg);

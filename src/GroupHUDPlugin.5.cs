@@ -26,7 +26,7 @@ namespace GroupHUD
                 // within 8 m.
                 GraveMark hit = graves.Where(m => m.Owner == owner)
                     .OrderBy(m => Vector3.Distance(m.Pos, pos)).FirstOrDefault();
-                if (hit != null && Vector3.Distance(hit.Pos, pos) < 8f)
+                if (hit != null && Vector3.Distance(hit.Pos, pos) < GraveMatchRange)
                     RemoveGrave(hit);
                 return;
             }
@@ -57,7 +57,7 @@ namespace GroupHUD
                 if (pins == null)
                     return;
                 Minimap.PinData best = null;
-                float bd = 8f;
+                float bd = GraveMatchRange;
                 foreach (var pin in pins)
                 {
                     // Pins held by group graves are skipped, so only the player's own death pin
@@ -115,7 +115,7 @@ namespace GroupHUD
             catch { return; }
             // A grave counts as present if any tombstone lies within 8 m of its recorded spot.
             Func<Vector3, bool> exists = p =>
-                stones.Any(st => st != null && Vector3.Distance(st.transform.position, p) < 8f);
+                stones.Any(st => st != null && Vector3.Distance(st.transform.position, p) < GraveMatchRange);
             // Iterates a copy because RemoveGrave changes the list.
             foreach (var g in graves.ToList())
                 if (Vector3.Distance(here, g.Pos) < GraveCheckRange && !exists(g.Pos))

@@ -163,7 +163,7 @@ namespace GroupHUD
             text = "";
             KeyValuePair<string, float> b;
             // Old entries are not removed; they are just ignored after 10 s.
-            if (!chatOnCard.TryGetValue(name, out b) || Time.time - b.Value > 10f) return false;
+            if (!chatOnCard.TryGetValue(name, out b) || Time.time - b.Value > ChatOnCardSeconds) return false;
             text = b.Key;
             return true;
         }
@@ -516,7 +516,7 @@ namespace GroupHUD
             float center = s / 2f;
             // This is a signed distance to a rounded square with a corner radius of 5: negative
             // inside, 0 on the edge, positive outside.
-            float halfIn = center - 5f;
+            float halfIn = center - UiTexRadius;
             Color[] px = new Color[s * s];
             for (int y = 0; y < s; y++)
             {
@@ -525,7 +525,7 @@ namespace GroupHUD
                     float dx = Mathf.Abs(x + 0.5f - center) - halfIn;
                     float dy = Mathf.Abs(y + 0.5f - center) - halfIn;
                     float dist = new Vector2(Mathf.Max(dx, 0f), Mathf.Max(dy, 0f)).magnitude
-                               + Mathf.Min(Mathf.Max(dx, dy), 0f) - 5f;
+                               + Mathf.Min(Mathf.Max(dx, dy), 0f) - UiTexRadius;
                     // This gives about one pixel of anti-aliasing: dist -0.5 is fully covered and
                     // dist +0.5 is fully transparent.
                     float cover = Mathf.Clamp01(0.5f - dist);                 // 0..1 from edge

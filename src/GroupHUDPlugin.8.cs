@@ -44,8 +44,8 @@ namespace GroupHUD
                 if (skill == "Fishing") return PlayerState.Fishing;
                 // Mining and woodcutting count as active for 4 seconds after the last recorded
                 // hit.
-                if (now - lastMiningTime < 4f) return PlayerState.Mining;
-                if (now - lastWoodTime < 4f) return PlayerState.Woodcutting;
+                if (now - lastMiningTime < ToolStateSeconds) return PlayerState.Mining;
+                if (now - lastWoodTime < ToolStateSeconds) return PlayerState.Woodcutting;
                 // An AFK timeout of 0 or less turns AFK detection off, as a combat timeout of 0
                 // does for combat.
                 if (afkTimeout > 0 && now - lastMoveTime >= afkTimeout) return PlayerState.Afk;
@@ -476,7 +476,7 @@ namespace GroupHUD
             if (!ok)
             {
                 // even 9px does not fit - cut the text until the clipped version fits
-                lineStyle.fontSize = 9;
+                lineStyle.fontSize = MinLineFontSize;
                 string cut = "…";
                 for (int n = text.Length - 1; n > 1; n--)
                 {
