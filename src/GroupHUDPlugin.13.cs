@@ -655,8 +655,8 @@ namespace GroupHUD
             List<int> order = new List<int>();
             Array uiGroups = VanillaUiGroups();
             int count = uiGroups != null ? uiGroups.Length : 0;
-            bool crafting = HasItems('P'), menu = HasItems('M');
-            if (crafting) order.Add(StopPanel);
+            bool panel = HasItems('P'), menu = HasItems('M');
+            if (panel) order.Add(StopPanel);
             if (count > 0 && ContainerOpen()) order.Add(0);
             if (count > 1) order.Add(1);
             if (menu) order.Add(StopMenu);
