@@ -199,7 +199,7 @@ namespace GroupHUD
                 string c = controllerPing.Value ?? "Off";
                 if (c == "LB+R3")
                     return "JoyRStick";
-                return c == "LB+DPadUp" ? "JoyDPadUp" : (string)null;
+                return c == "LB+DPadUp" ? "JoyDPadUp" : null;
             }
         }
 

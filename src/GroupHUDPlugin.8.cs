@@ -505,7 +505,7 @@ namespace GroupHUD
         private static string FormatTime(float seconds)
         {
             // ceil, not floor: a cooldown that is still running never shows 0:00
-            int s = (int)Mathf.CeilToInt(Mathf.Max(0f, seconds));
+            int s = Mathf.CeilToInt(Mathf.Max(0f, seconds));
             // E.g. 61.2 seconds rounds up to 62 and shows "1:02"; negative values show "0:00".
             return (s / 60) + ":" + (s % 60).ToString("00");
         }
