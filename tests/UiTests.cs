@@ -190,7 +190,7 @@ public class UiTests
     }
 }
 
-// The rules that issue 3's members carry, on demo cards and in the group of UiTests.Group.
+// The rules that version A's added members carry, on demo cards and in the group of UiTests.Group.
 public class RuleTests
 {
     [Fact]
